@@ -1,0 +1,4 @@
+namespace PrivoTo.Scheduler {
+	public partial class App : System.Windows.Application {
+	}
+}
