@@ -252,9 +252,8 @@ namespace PrivoTo.Scheduler {
 					return string.Empty;
 				} else {
 					var local = (DateTime.UtcNow + timeLeftUntilNextTick).ToLocalTime();
-					// "mm" holds only the minutes part, so waits of an hour or more lose the
-					// hours; 65 minutes shows as "05:00".
-					return local.ToString("HH:mm", CultureInfo.CurrentCulture) + ",  in " + timeLeftUntilNextTick.ToString("mm\\:ss", CultureInfo.CurrentCulture);
+					// The whole hours go in front, so 65 minutes shows as "1:05:00".
+					return local.ToString("HH:mm", CultureInfo.CurrentCulture) + ",  in " + ((int)timeLeftUntilNextTick.TotalHours).ToString(CultureInfo.CurrentCulture) + ":" + timeLeftUntilNextTick.ToString("mm\\:ss", CultureInfo.CurrentCulture);
 				}
 			}
 		}
