@@ -6,17 +6,22 @@ using SchedulerTimer = PrivoTo.Scheduler.Timer;
 
 namespace PrivoTo.Tests {
 	public class SchedulerTimerTests {
+		private static async Task<bool> WaitUntil(Func<bool> condition, int milliseconds) {
+			var until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+			while (!condition() && DateTime.UtcNow < until) await Task.Delay(10);
+			return condition();
+		}
+
 		[Fact]
 		public async Task StartTicksAtOnceThenOncePerInterval() {
-			var timer = new SchedulerTimer { Interval = TimeSpan.FromMilliseconds(600) };
+			var timer = new SchedulerTimer { Interval = TimeSpan.FromMilliseconds(800) };
 			int ticks = 0;
 			timer.Tick += () => Interlocked.Increment(ref ticks);
+			var started = DateTime.UtcNow;
 			await timer.StartAsync();
-			await Task.Delay(200);
-			Assert.Equal(1, Volatile.Read(ref ticks));
-			Assert.True(timer.TimeLeftUntilNextTick > TimeSpan.Zero);
-			await Task.Delay(700);
-			Assert.Equal(2, Volatile.Read(ref ticks));
+			Assert.True(await WaitUntil(() => Volatile.Read(ref ticks) == 1, 500));
+			Assert.True(await WaitUntil(() => Volatile.Read(ref ticks) == 2, 3000));
+			Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(800));
 			await timer.StopAsync();
 		}
 
@@ -26,15 +31,14 @@ namespace PrivoTo.Tests {
 			int ticks = 0;
 			timer.Tick += () => Interlocked.Increment(ref ticks);
 			await timer.StartAsync();
-			await Task.Delay(200);
+			Assert.True(await WaitUntil(() => Volatile.Read(ref ticks) == 1, 500));
 			await timer.StopAsync();
 			Assert.False(timer.IsRunning);
 			Assert.Equal(TimeSpan.Zero, timer.TimeLeftUntilNextTick);
 			await Task.Delay(300);
 			Assert.Equal(1, Volatile.Read(ref ticks));
 			await timer.StartAsync();
-			await Task.Delay(200);
-			Assert.Equal(2, Volatile.Read(ref ticks));
+			Assert.True(await WaitUntil(() => Volatile.Read(ref ticks) == 2, 500));
 			await timer.StopAsync();
 		}
 

@@ -1,5 +1,4 @@
 using Zennorio;
-using Zennorio.Hardware;
 using System;
 using System.Windows;
 using System.Windows.Controls;

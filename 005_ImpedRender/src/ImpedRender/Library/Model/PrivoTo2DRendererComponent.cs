@@ -1,6 +1,5 @@
 using CsvHelper;
 using Zennorio.Core;
-using Zennorio.Utils.Caching;
 using ImpedRender.Library.Rendering;
 using ImpedRender.Library.Rendering.Coord;
 using Microsoft.Xna.Framework;

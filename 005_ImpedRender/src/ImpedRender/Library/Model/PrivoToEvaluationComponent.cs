@@ -1,5 +1,5 @@
 using Zennorio.Core;
-using Zennorio.Core.BackgroundProcess;
+using static Zennorio.Core.BackgroundProcess;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;

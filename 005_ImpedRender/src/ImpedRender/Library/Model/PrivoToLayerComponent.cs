@@ -1,6 +1,5 @@
 using System;
 using Zennorio.Core;
-using Zennorio.Core.Devices;
 using Newtonsoft.Json.Linq;
 
 namespace ImpedRender.Library.Model {

@@ -1,5 +1,4 @@
 using Zennorio.Core;
-using Zennorio.Utils.Monitoring;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;

@@ -1,7 +1,6 @@
 using ImpedRender.Library.Model;
 using ImpedRender.Library.Model.SensorLayoutShapes;
 using ImpedRender.Library.Rendering.Coord;
-using ImpedRender.Library.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

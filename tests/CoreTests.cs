@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using Zennorio.Core;
+
+namespace PrivoTo.Tests {
+	public class CoreTests {
+		private sealed class LineRecorder : IProgress<string> {
+			public readonly List<string> Lines = new List<string>();
+			public void Report(string value) { lock (this.Lines) this.Lines.Add(value); }
+		}
+
+		[Fact]
+		public async Task ProcessGetsItsInputAndReportsOutputAndEnd() {
+			var lines = new LineRecorder();
+			var process = await BackgroundProcess.StartAsync("/bin/sh", captureStandardOutput: true, workingDirectory: Path.GetTempPath(),
+				standardInput: "echo Progress: 50\necho got value\nexit 3\n", prog: lines);
+			await process.Task;
+			Assert.Equal(new[] { "Progress: 50", "got value" }, lines.Lines);
+			var startEnd = (BackgroundProcess.StartEndInfo)process.StartEnd;
+			Assert.False(startEnd.End.Success);
+			Assert.Equal(3, startEnd.End.ExitCode);
+			Assert.Contains("got value", startEnd.End.StandardOutput);
+		}
+
+		[Fact]
+		public async Task KillByPathEndsARunningInstance() {
+			var dir = Directory.CreateTempSubdirectory().FullName;
+			var exe = Path.Combine(dir, "solverstub");
+			File.Copy("/bin/sleep", exe);
+			File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+			var process = await BackgroundProcess.StartAsync(exe, false, dir, null, null);
+			Assert.False(process.End.HasValue);
+			BackgroundProcess.Kill(exe);
+			Assert.Same(process.Task, await Task.WhenAny(process.Task, Task.Delay(5000)));
+			Assert.False(process.End.Value.Success);
+		}
+
+		[Fact]
+		public void StartEndInfoSurvivesJson() {
+			var info = new BackgroundProcess.StartEndInfo(new DateTime(2026, 1, 2, 3, 4, 5), new BackgroundProcess.EndInfo(new DateTime(2026, 1, 2, 3, 5, 0), 0, "hiba = 0.5\n"));
+			var back = BackgroundProcess.StartEndInfo.Parse(JObject.Parse(info.ToJSON(true).ToString()));
+			Assert.Equal(info.Start, back.Start);
+			Assert.Equal(info.End.Time, back.End.Time);
+			Assert.True(back.End.Success);
+			Assert.Equal("hiba = 0.5\n", back.End.StandardOutput);
+		}
+
+		private sealed class Notifier : PropertyChangedBase {
+			public Notifier(IUIThreadHandler uiHandler) : base(uiHandler) { }
+			public void Raise(string name) => this.RaisePropertyChanged(name);
+		}
+
+		[Fact]
+		public void ChangeRaisedOffTheUIThreadArrivesThroughBeginInvokeAndWaitFollowsIt() {
+			using (var ui = new UIThread()) {
+				var notifier = new Notifier(ui);
+				var seenOnUIThread = new List<bool>();
+				notifier.PropertyChanged += (s, e) => { Thread.Sleep(100); seenOnUIThread.Add(ui.IsOnUIThread); };
+				notifier.Raise("Progress");
+				Assert.Empty(seenOnUIThread);
+				ui.Wait();
+				Assert.Equal(new[] { true }, seenOnUIThread);
+			}
+		}
+	}
+}
