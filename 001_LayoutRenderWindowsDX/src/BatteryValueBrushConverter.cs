@@ -20,7 +20,8 @@ namespace LayoutRender.WindowsDX
 				return Brushes.Red;
 			}
 
-			if (status == BluetoothCaliperViewModel.StatusOption.Undefined)
+			// The status before its first change lies outside the enum
+			if (status == (BluetoothCaliperViewModel.StatusOption)(-1))
 			{
 				return SerialPortConnectionBrushConverter.DarkUnknownRiskBrush;
 			}

@@ -76,9 +76,13 @@ namespace LayoutRender.WindowsDX
 
             ShowOptionsWindowCommand = new DelegateCommand(ShowOptionsWindow);
 
+            // event handling for class internals; subscribed before the first project is created,
+            // so that project is wired like every later one
+            PropertyChanged += OnPropertyChanged;
+
             InitializeColorSchemes();
             InitializeProject();
-            OnViewChanged(RenderViewOptions.MeasurementOverview);
+            OnViewChanged(RenderViewOptions.SensorsOnly);
 
             EvaluationVM = new EvaluationViewModel(this.uiHandler, this, sensorGame);
 
@@ -97,9 +101,6 @@ namespace LayoutRender.WindowsDX
             {
                 LoadProject(commandLineProjectPath);
             }
-
-            // event handling for class internals
-            PropertyChanged += OnPropertyChanged;
         }
 
         private void OnPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -456,7 +457,7 @@ namespace LayoutRender.WindowsDX
                 {
                     ImportData();
                     UpdateRenderer();
-                });
+                }, ShowOptionsWindowCommand);
 
             UpdateRenderer();
         }
@@ -585,7 +586,7 @@ namespace LayoutRender.WindowsDX
                 RaisePropertyChanged(nameof(SelectedTabIndex));
 
                 // Tabs 0 and 1 show the overview; every later tab shows the point-wise view.
-                OnViewChanged(newValue < 2 ? RenderViewOptions.MeasurementOverview : RenderViewOptions.MeasuremenPointWise);
+                OnViewChanged(newValue < 2 ? RenderViewOptions.SensorsOnly : RenderViewOptions.Full2D);
 
                 // Leaving tab 0 always stops the caliper, even if the switch is reverted below.
                 if (oldValue == 0) // on start sensor
@@ -697,12 +698,12 @@ namespace LayoutRender.WindowsDX
 
             switch (ProjectViewModel.CurrentLayer.CurrentRenderView)
             {
-                case RenderViewOptions.MeasurementOverview:
+                case RenderViewOptions.SensorsOnly:
                     sensorGame.RawData = null;
                     sensorGame.Electrodes = ProjectViewModel.CurrentLayer.MeasurementViewModel.LastABMNRead;
                     sensorGame.ColorScheme = null; // overview has fixed colors
                     break;
-                case RenderViewOptions.MeasuremenPointWise:
+                case RenderViewOptions.Full2D:
                     var rendererData = ProjectViewModel.CurrentLayer.RendererComponent.Data;
                     // Copies of the triangles and resistances are handed to the renderer; a
                     // missing render data set gives no raw data.
@@ -961,7 +962,7 @@ namespace LayoutRender.WindowsDX
         private void ShowOptionsWindow()
         {
             // Options cannot be opened while the caliper is active.
-            if (ProjectViewModel.CurrentLayer.SensorLayoutViewModel.BtCaliperVM.Status != BluetoothCaliperViewModel.StatusOption.Idle) return;
+            if (ProjectViewModel.CurrentLayer.SensorLayoutViewModel.BtCaliperVM.Status != BluetoothCaliperViewModel.StatusOption.Stopped) return;
 
             var window = new OptionsWindow();
             window.Owner = mainWindow;
@@ -977,7 +978,7 @@ namespace LayoutRender.WindowsDX
             var btCaliper = ProjectViewModel.CurrentLayer.SensorLayoutViewModel.BtCaliperVM;
 
             // stop caliper if needed
-            if (btCaliper.Status != BluetoothCaliperViewModel.StatusOption.Idle)
+            if (btCaliper.Status != BluetoothCaliperViewModel.StatusOption.Stopped)
             {
                 btCaliper.StartStopCommand.Execute(null);
             }

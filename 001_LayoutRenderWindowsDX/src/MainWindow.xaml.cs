@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+
+using Zennorio.FLog;
+using Zennorio.WinForms.Utils;
+using ImpedRender.Library;
+using ImpedRender.Library.ViewModel;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+
+namespace LayoutRender.WindowsDX
+{
+	/// <summary>
+	/// The main window: it creates the UI handler, the rendering host with its SensorGame and the
+	/// MainViewModel; it draws a frame of the game into the render surface at every WPF frame, and
+	/// it turns every unhandled exception into an error report.
+	/// </summary>
+	public partial class MainWindow : Window
+	{
+		private readonly DispatcherUIHandler uiHandler;
+		private readonly OffScreenGamePlatform platform;
+		private readonly SensorGame game;
+		private readonly MainViewModel viewModel;
+		private readonly Stopwatch clock = Stopwatch.StartNew();
+		private TimeSpan lastFrameTime;
+		private WriteableBitmap frame;
+		private byte[] framePixels;
+
+		public MainWindow()
+		{
+			InitializeComponent();
+
+			ErrorReportSource.UnhandledException += ErrorReportSource_UnhandledException;
+
+			this.uiHandler = new DispatcherUIHandler(this.Dispatcher);
+			this.platform = new OffScreenGamePlatform(1, 1);
+			this.game = new SensorGame(this.platform);
+			this.game.Initialize();
+
+			this.viewModel = new MainViewModel(this.uiHandler, this, this.game, this.SavePngImage);
+			this.DataContext = this.viewModel;
+			this.mouseOverValueText.DataContext = this.game;
+
+			this.RestoreWindowArea(this.viewModel.SettingsVM.LastMainWindowArea);
+
+			CompositionTarget.Rendering += CompositionTarget_Rendering;
+		}
+
+		private void RestoreWindowArea(WindowRect area)
+		{
+			// A position on a screen that is no longer there is not restored.
+			if (area == null || area.Width <= 0 || area.Height <= 0) return;
+			var screen = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop, SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
+			if (!screen.IntersectsWith(new Rect(area.Left, area.Top, area.Width, area.Height))) return;
+
+			this.WindowStartupLocation = WindowStartupLocation.Manual;
+			this.Left = area.Left;
+			this.Top = area.Top;
+			this.Width = area.Width;
+			this.Height = area.Height;
+			if (area.IsMaximized)
+			{
+				this.WindowState = WindowState.Maximized;
+			}
+		}
+
+		private void Window_Loaded(object sender, RoutedEventArgs e)
+		{
+			this.ResizeRenderSurface();
+		}
+
+		private void Window_Closing(object sender, CancelEventArgs e)
+		{
+			this.viewModel.NotifyUserIfProjectChangedAndOptionallySave(out bool abort);
+			if (abort)
+			{
+				e.Cancel = true;
+				return;
+			}
+
+			// Running work is stopped: the evaluation, the measurement and the caliper.
+			this.viewModel.EvaluationVM.IterVM.AbortAutoIterate();
+			var layer = this.viewModel.ProjectViewModel.CurrentLayer;
+			if (layer.MeasurementViewModel.StopCommand.CanExecute(null))
+			{
+				layer.MeasurementViewModel.StopCommand.Execute(null);
+			}
+			var caliper = layer.SensorLayoutViewModel.BtCaliperVM;
+			if (caliper.Status != BluetoothCaliperViewModel.StatusOption.Stopped)
+			{
+				caliper.StartStopCommand.Execute(null);
+			}
+
+			var bounds = this.WindowState == WindowState.Normal ? new Rect(this.Left, this.Top, this.Width, this.Height) : this.RestoreBounds;
+			this.viewModel.SettingsVM.LastMainWindowArea = new WindowRect(bounds.Left, bounds.Top, bounds.Width, bounds.Height, this.WindowState == WindowState.Maximized);
+			this.viewModel.SettingsVM.Save();
+		}
+
+		private void Window_Closed(object sender, EventArgs e)
+		{
+			CompositionTarget.Rendering -= CompositionTarget_Rendering;
+			this.game.Dispose();
+			this.platform.Dispose();
+		}
+
+		private void Exit_Click(object sender, RoutedEventArgs e)
+		{
+			this.Close();
+		}
+
+		private void About_Click(object sender, RoutedEventArgs e)
+		{
+			MessageBox.Show(this, this.viewModel.WindowTitle, "About", MessageBoxButton.OK, MessageBoxImage.Information);
+		}
+
+		/// <summary>
+		/// Sends the program's logs, without an exception, after the user has confirmed in the
+		/// error report window.
+		/// </summary>
+		private async void SendLogs_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				var report = PrivoToErrorReport.FromLogs();
+				if (report == null) return;
+
+				if (new ErrorReportWindow { Owner = this, Title = "Send logs" }.ShowDialog() == true)
+				{
+					await report.TrySaveAndSendAsync(CancellationToken.None);
+				}
+			}
+			catch (Exception ex)
+			{
+				FLog.Warn("Sending the logs failed.", ex);
+			}
+		}
+
+		/// <summary>
+		/// The parameter whose box has the focus is the one the caliper writes next.
+		/// </summary>
+		private void ShapeParameterList_GotFocus(object sender, RoutedEventArgs e)
+		{
+			if ((e.OriginalSource as FrameworkElement)?.DataContext is SensorLayoutViewModel.ShapeParameterViewModel parameter)
+			{
+				this.viewModel.ProjectViewModel.CurrentLayer.SensorLayoutViewModel.Select(parameter);
+			}
+		}
+
+		private void RenderSurface_SizeChanged(object sender, SizeChangedEventArgs e)
+		{
+			this.ResizeRenderSurface();
+		}
+
+		/// <summary>
+		/// The host renders at the surface's size in device pixels, so a frame is shown 1:1.
+		/// </summary>
+		private void ResizeRenderSurface()
+		{
+			var dpi = VisualTreeHelper.GetDpi(this);
+			int width = Math.Max(1, (int)Math.Round(this.renderSurface.ActualWidth * dpi.DpiScaleX));
+			int height = Math.Max(1, (int)Math.Round(this.renderSurface.ActualHeight * dpi.DpiScaleY));
+			if (this.frame != null && this.frame.PixelWidth == width && this.frame.PixelHeight == height) return;
+
+			this.platform.Resize(width, height);
+			this.frame = new WriteableBitmap(width, height, dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Bgra32, null);
+			this.framePixels = new byte[width * height * 4];
+			this.renderImage.Source = this.frame;
+		}
+
+		/// <summary>
+		/// One game frame per WPF frame: update with the mouse over the surface, draw, and copy the
+		/// picture into the image.
+		/// </summary>
+		private void CompositionTarget_Rendering(object sender, EventArgs e)
+		{
+			if (this.frame == null) return;
+
+			var now = this.clock.Elapsed;
+			var time = new GameTime(now, now - this.lastFrameTime);
+			this.lastFrameTime = now;
+
+			var dpi = VisualTreeHelper.GetDpi(this);
+			var position = System.Windows.Input.Mouse.GetPosition(this.renderSurface);
+			var mouse = new MouseState((int)(position.X * dpi.DpiScaleX), (int)(position.Y * dpi.DpiScaleY), 0,
+				ToButtonState(System.Windows.Input.Mouse.LeftButton), ToButtonState(System.Windows.Input.Mouse.MiddleButton), ToButtonState(System.Windows.Input.Mouse.RightButton),
+				Microsoft.Xna.Framework.Input.ButtonState.Released, Microsoft.Xna.Framework.Input.ButtonState.Released);
+
+			this.game.Update(time, mouse);
+			this.game.Draw(time);
+
+			this.platform.GetPixels(this.framePixels);
+			this.frame.WritePixels(new Int32Rect(0, 0, this.frame.PixelWidth, this.frame.PixelHeight), this.framePixels, this.frame.PixelWidth * 4, 0);
+		}
+
+		private static Microsoft.Xna.Framework.Input.ButtonState ToButtonState(System.Windows.Input.MouseButtonState state)
+		{
+			return state == System.Windows.Input.MouseButtonState.Pressed ? Microsoft.Xna.Framework.Input.ButtonState.Pressed : Microsoft.Xna.Framework.Input.ButtonState.Released;
+		}
+
+		/// <summary>
+		/// Writes the current picture as a PNG into the stream and closes it.
+		/// </summary>
+		private void SavePngImage(Stream stream)
+		{
+			using (stream)
+			using (var png = this.platform.GetScreenshotStream())
+			{
+				png.CopyTo(stream);
+			}
+		}
+
+		// error reports
+
+		private static readonly object reportSyncLock = new object();
+		private static readonly HashSet<string> reportedSources = new HashSet<string>(StringComparer.Ordinal);
+		private static bool isReportWindowOpen;
+
+		/// <summary>
+		/// The renderers report from every frame, so each source line is reported once per run.
+		/// </summary>
+		private static void ErrorReportSource_UnhandledException(Exception ex, bool showGui, string guiState, string file, string member, int line)
+		{
+			lock (reportSyncLock)
+			{
+				if (!reportedSources.Add(file + ":" + member + ":" + line)) return;
+			}
+
+			HandleException(ex, false, showGui, guiState, null);
+		}
+
+		public static void HandleException(Exception ex)
+		{
+			HandleException(ex, false, true, null, null);
+		}
+
+		public static void HandleException(Exception ex, bool isFatalError, bool showGui, Action<PrivoToErrorReport> prepareReport)
+		{
+			HandleException(ex, isFatalError, showGui, null, prepareReport);
+		}
+
+		/// <summary>
+		/// Logs the exception and makes an error report of it on the UI thread: the callback may
+		/// add to it, the error report window asks whether to send it, and it is sent, or kept to
+		/// be sent at the next start. A fatal error's report is kept before this returns, as the
+		/// process may end right after. Never throws.
+		/// </summary>
+		private static void HandleException(Exception ex, bool isFatalError, bool showGui, string guiState, Action<PrivoToErrorReport> prepareReport)
+		{
+			try
+			{
+				FLog.Error(isFatalError ? "Fatal error" : "Unhandled exception", ex);
+
+				var dispatcher = Application.Current?.Dispatcher;
+				if (dispatcher == null || dispatcher.CheckAccess())
+				{
+					Report(ex, isFatalError, showGui, guiState, prepareReport);
+				}
+				else if (isFatalError)
+				{
+					dispatcher.Invoke(() => Report(ex, isFatalError, showGui, guiState, prepareReport));
+				}
+				else
+				{
+					dispatcher.BeginInvoke((Action)(() => Report(ex, isFatalError, showGui, guiState, prepareReport)));
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private static async void Report(Exception ex, bool isFatalError, bool showGui, string guiState, Action<PrivoToErrorReport> prepareReport)
+		{
+			try
+			{
+				var report = PrivoToErrorReport.FromException(ex, isFatalError);
+				if (report == null) return;
+
+				if (guiState != null)
+				{
+					report.GuiState = guiState;
+				}
+				prepareReport?.Invoke(report);
+
+				bool send = false;
+				// One report window at a time; a report raised meanwhile is kept without asking.
+				if (showGui && !isReportWindowOpen && Application.Current != null)
+				{
+					isReportWindowOpen = true;
+					try
+					{
+						var window = new ErrorReportWindow();
+						var owner = Application.Current.MainWindow;
+						if (owner != null && owner.IsVisible)
+						{
+							window.Owner = owner;
+						}
+						send = window.ShowDialog() == true;
+					}
+					finally
+					{
+						isReportWindowOpen = false;
+					}
+				}
+
+				if (send && !isFatalError)
+				{
+					await report.TrySaveAndSendAsync(CancellationToken.None);
+				}
+				else
+				{
+					report.TrySave();
+				}
+			}
+			catch (Exception reportException)
+			{
+				FLog.Error("The error report could not be made.", reportException);
+			}
+		}
+	}
+}
