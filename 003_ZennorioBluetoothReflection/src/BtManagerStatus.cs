@@ -3,11 +3,11 @@ namespace Zennorio.Bluetooth.Reflection
 	public enum BtManagerStatus
 	{
 		/// <summary>
-		/// Stopped is zero, so a default-initialized status reads as Stopped.
+		/// StoppedButReady is zero, so a default-initialized status reads as StoppedButReady.
 		/// </summary>
-		Stopped = 0,
-		WaitingForBluetoothRadio,
-		Searching,
+		StoppedButReady = 0,
+		NoRadio,
+		SearchingForDevice,
 		Connecting,
 		Connected
 	}

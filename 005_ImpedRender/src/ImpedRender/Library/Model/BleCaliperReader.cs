@@ -93,7 +93,7 @@ namespace ImpedRender.Library.Model
             }
         }
 
-        internal BtManagerStatus BleStatus => BleConnectionManager?.Status ?? BtManagerStatus.Disabled;
+        internal BtManagerStatus BleStatus => BleConnectionManager?.Status ?? BtManagerStatus.StoppedButReady;
 
         private void ReleaseConnectionManager()
         {
@@ -135,7 +135,7 @@ namespace ImpedRender.Library.Model
                 // Connect directly
                 bleConnectionConfig = new BleConnectionConfig(
                    bleDeviceId: expectedBleAddress,
-                   connectOption: BleConnectionConfig.ConnectOption.DeviceId,
+                   connectOption: BleConnectionConfig.ConnectOption.Connect_By_MacAddress,
                    serviceId: ServiceUuid,
                    characteristicId: CharacteristicUuid
                 );
@@ -159,9 +159,9 @@ namespace ImpedRender.Library.Model
             // is connected; unknown states report SerialError.
             switch(newBleStatus)
             {
-                case BtManagerStatus.Disabled: newStatus = SerialPortStatus.Closed; break;
-                case BtManagerStatus.Idle: newStatus = SerialPortStatus.Opening; break;
-                case BtManagerStatus.Scanning: newStatus = SerialPortStatus.Opening; break;
+                case BtManagerStatus.StoppedButReady: newStatus = SerialPortStatus.Closed; break;
+                case BtManagerStatus.NoRadio: newStatus = SerialPortStatus.Opening; break;
+                case BtManagerStatus.SearchingForDevice: newStatus = SerialPortStatus.Opening; break;
                 case BtManagerStatus.Connecting: newStatus = SerialPortStatus.Opening; break;
                 case BtManagerStatus.Connected: newStatus = SerialPortStatus.Open; break;
                 default: newStatus = SerialPortStatus.SerialError; break;
@@ -266,7 +266,7 @@ namespace ImpedRender.Library.Model
             ThrowIfDisposed();
             ThrowIfBleNotSupported();
 
-            if(BleStatus != BtManagerStatus.Disabled)
+            if(BleStatus != BtManagerStatus.StoppedButReady)
                 BleConnectionManager.Stop();
         }
 
@@ -282,7 +282,7 @@ namespace ImpedRender.Library.Model
             ThrowIfBleNotSupported();
 
             // Reports no data rather than throwing while the manager is absent or disabled.
-            if(BleStatus == BtManagerStatus.Disabled)
+            if(BleStatus == BtManagerStatus.StoppedButReady)
                 return 0;
 
             lock(notifyStream)
@@ -299,7 +299,7 @@ namespace ImpedRender.Library.Model
 
         #region Explicit serial port interface members
 
-        bool ISerialPortBase.IsOpen => BleStatus != BtManagerStatus.Disabled;
+        bool ISerialPortBase.IsOpen => BleStatus != BtManagerStatus.StoppedButReady;
         string ISerialPortBase.PortName => ((ISerialPortBase)this).IsOpen ? LastBleDeviceWeTriedConnectingTo?.BleName : null;
         void ISerialPortBase.Open(SerialPortParameters parameters) => Open();
         int ITextSerialPortReader.Read(char[] buffer, int startIndex, int count)

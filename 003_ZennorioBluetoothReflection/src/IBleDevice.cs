@@ -1,0 +1,6 @@
+namespace Zennorio.Bluetooth.Reflection
+{
+	public interface IBleDevice : IBluetoothDevice
+	{
+	}
+}
