@@ -203,7 +203,7 @@ namespace Zennorio.Bluetooth
         void StartBtRadioCheck()
         {
             if (IsDisposed) { return; }
-            btRadioCheckTimer.Restart(immediate: true);
+            btRadioCheckTimer.Restart(immediately: true);
         }
 
         void StopBtRadioCheck()
