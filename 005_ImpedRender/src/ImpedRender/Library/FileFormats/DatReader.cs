@@ -4,7 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static ImpedRender.Library.Rendering.Coord;
+using ImpedRender.Library.Rendering.Coord;
+using static ImpedRender.Library.Rendering.Coord.Coord;
 
 namespace ImpedRender.Library.FileFormats
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using static ImpedRender.Library.Rendering.Coord;
+using ImpedRender.Library.Rendering.Coord;
 
 namespace ImpedRender.Library.Model.SensorLayoutShapes
 {
