@@ -189,8 +189,8 @@ namespace ImpedRender.Library.Model
                 }
                 catch (Exception ex)
                 {
-                    // Any playback failure is reported with terminate set.
-                    ErrorReportSource.CreateFrom(ex, terminate: true);
+                    // Any playback failure is reported, with the error-report window.
+                    ErrorReportSource.CreateFrom(ex, showGui: true);
                 }
             }
 

@@ -139,7 +139,7 @@ namespace ImpedRender.Library.SerialCommunication
                         response = response.AppendAndParse(newLine + NewLine);
                         end = command.CheckResponse(response);
 
-                        if (end == SerialCommand.ResponseReadability.NotYet) continue;
+                        if (end == SerialCommand.ResponseReadability.WaitForMore) continue;
 
                         if (end != SerialCommand.ResponseReadability.Success && end != SerialCommand.ResponseReadability.Error) throw new NotImplementedException($"Unknown {nameof(SerialCommand.ResponseReadability)} value: {end}!");
                         break;

@@ -240,7 +240,14 @@ namespace ImpedRender.Library.SerialCommunication
         private static bool Equals(string stringToFind, CompareOptions compareOptions, string stringToSearch, int startIndex, out int firstIndexAfter)
         {
             // This compares a slice exactly the length of stringToFind, so "NaNx" still matches
-            // "NaN" at index 0; the following 'x' then makes Parse report bad format.
+            // "NaN" at index 0; the following 'x' then makes Parse report bad format. A slice that
+            // would run past the end of the text does not match.
+            if (startIndex + stringToFind.Length > stringToSearch.Length)
+            {
+                firstIndexAfter = -1;
+                return false;
+            }
+
             var result = CultureInfo.InvariantCulture.CompareInfo.Compare(stringToSearch, startIndex, stringToFind.Length, stringToFind, 0, stringToFind.Length, compareOptions);
             if (result == 0)
             {

@@ -1,5 +1,5 @@
 using Zennorio.Core;
-using ImpedRender.Library.FileFormats.DatReader;
+using static ImpedRender.Library.FileFormats.DatReader;
 using ImpedRender.Library.Model;
 using ImpedRender.Library.Model.SensorLayoutShapes;
 using ImpedRender.Library.Rendering;
@@ -40,7 +40,7 @@ namespace ImpedRender.Library.ViewModel
 
             // Built with isLoading false here, and rebuilt with isLoading true when a project is
             // loaded from file.
-            this.SensorLayoutViewModel = new SensorLayoutViewModel(uiHandler, this, settingsVM, layer.SensorLayout, appExecutableDirectoryPath, showOptionsWindowCommand, isLoading: false);
+            this.SensorLayoutViewModel = new SensorLayoutViewModel(uiHandler, this, settingsVM, layer.SensorLayout, appExecutableDirectoryPath, showOptionsWindowCommand, isLoadingProjectFile: false);
             this.MeasurementViewModel = new MeasurementViewModel(uiHandler, settingsVM, projectVM, this, outputDirectoryPath, updateRenderer, showOptionsWindowCommand);
             this.CurrentColorSchemeViewModel = initialColorSchemeVM;
 
@@ -215,7 +215,7 @@ namespace ImpedRender.Library.ViewModel
         {
             // Rebuilt so it picks up the layout that was just loaded, with isLoading true. The old
             // instance is replaced without being disposed.
-            this.SensorLayoutViewModel = new SensorLayoutViewModel(uiHandler, this, settingsVM, layer.SensorLayout, appExecutableDirectoryPath, showOptionsWndCommand, isLoading: true);
+            this.SensorLayoutViewModel = new SensorLayoutViewModel(uiHandler, this, settingsVM, layer.SensorLayout, appExecutableDirectoryPath, showOptionsWndCommand, isLoadingProjectFile: true);
             this.RaisePropertyChanged("SensorLayoutViewModel");
 
             this.MeasurementViewModel.OnProjectLoaded();

@@ -313,7 +313,7 @@ namespace ImpedRender.Library.ViewModel
 
                     // With no remembered device, or a non-BLE device whose COM port is missing,
                     // the options window is opened and no measurement is started.
-                    if (lastPrivoToDevice == null || (!lastPrivoToDevice.IsBLE && !BluetoothCaliperViewModel.ComPortExists(lastPrivoToDevice.PortName)))
+                    if (lastPrivoToDevice == null || (!lastPrivoToDevice.IsBLE && !BluetoothCaliperViewModel.ComPortExists(lastPrivoToDevice.PortName, caliperOnly: false)))
                     {
                         if (showOptionsWindowCommand.CanExecute(null))
                         {

@@ -1,6 +1,6 @@
 using Zennorio.Core;
 using Zennorio.FLog;
-using ImpedRender.Library.FileFormats.DatReader;
+using static ImpedRender.Library.FileFormats.DatReader;
 using ImpedRender.Library.Model;
 using System;
 using System.IO;
