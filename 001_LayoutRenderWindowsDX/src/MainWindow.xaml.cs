@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows;
@@ -13,7 +12,6 @@ using Zennorio.FLog;
 using Zennorio.WinForms.Utils;
 using ImpedRender.Library;
 using ImpedRender.Library.ViewModel;
-using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
 namespace LayoutRender.WindowsDX
@@ -26,11 +24,9 @@ namespace LayoutRender.WindowsDX
 	public partial class MainWindow : Window
 	{
 		private readonly DispatcherUIHandler uiHandler;
-		private readonly OffScreenGamePlatform platform;
+		private readonly OffscreenGamePlatform platform;
 		private readonly SensorGame game;
 		private readonly MainViewModel viewModel;
-		private readonly Stopwatch clock = Stopwatch.StartNew();
-		private TimeSpan lastFrameTime;
 		private WriteableBitmap frame;
 		private byte[] framePixels;
 
@@ -41,7 +37,7 @@ namespace LayoutRender.WindowsDX
 			ErrorReportSource.UnhandledException += ErrorReportSource_UnhandledException;
 
 			this.uiHandler = new DispatcherUIHandler(this.Dispatcher);
-			this.platform = new OffScreenGamePlatform(1, 1);
+			this.platform = new OffscreenGamePlatform(1, 1);
 			this.game = new SensorGame(this.platform);
 			this.game.Initialize();
 
@@ -176,16 +172,12 @@ namespace LayoutRender.WindowsDX
 		}
 
 		/// <summary>
-		/// One game frame per WPF frame: update with the mouse over the surface, draw, and copy the
-		/// picture into the image.
+		/// One game frame per WPF frame, with the mouse over the surface; its pixels (R, G, B, A)
+		/// are copied into the image (B, G, R, A).
 		/// </summary>
 		private void CompositionTarget_Rendering(object sender, EventArgs e)
 		{
 			if (this.frame == null) return;
-
-			var now = this.clock.Elapsed;
-			var time = new GameTime(now, now - this.lastFrameTime);
-			this.lastFrameTime = now;
 
 			var dpi = VisualTreeHelper.GetDpi(this);
 			var position = System.Windows.Input.Mouse.GetPosition(this.renderSurface);
@@ -193,10 +185,14 @@ namespace LayoutRender.WindowsDX
 				ToButtonState(System.Windows.Input.Mouse.LeftButton), ToButtonState(System.Windows.Input.Mouse.MiddleButton), ToButtonState(System.Windows.Input.Mouse.RightButton),
 				Microsoft.Xna.Framework.Input.ButtonState.Released, Microsoft.Xna.Framework.Input.ButtonState.Released);
 
-			this.game.Update(time, mouse);
-			this.game.Draw(time);
-
+			this.platform.RenderFrame(this.game, mouse);
 			this.platform.GetPixels(this.framePixels);
+			for (int i = 0; i < this.framePixels.Length; i += 4)
+			{
+				byte red = this.framePixels[i];
+				this.framePixels[i] = this.framePixels[i + 2];
+				this.framePixels[i + 2] = red;
+			}
 			this.frame.WritePixels(new Int32Rect(0, 0, this.frame.PixelWidth, this.frame.PixelHeight), this.framePixels, this.frame.PixelWidth * 4, 0);
 		}
 
