@@ -12,7 +12,6 @@ using Zennorio.FLog;
 using Zennorio.WinForms.Utils;
 using ImpedRender.Library;
 using ImpedRender.Library.ViewModel;
-using Microsoft.Xna.Framework.Input;
 
 namespace LayoutRender.WindowsDX
 {
@@ -181,7 +180,7 @@ namespace LayoutRender.WindowsDX
 
 			var dpi = VisualTreeHelper.GetDpi(this);
 			var position = System.Windows.Input.Mouse.GetPosition(this.renderSurface);
-			var mouse = new MouseState((int)(position.X * dpi.DpiScaleX), (int)(position.Y * dpi.DpiScaleY), 0,
+			var mouse = new Microsoft.Xna.Framework.Input.MouseState((int)(position.X * dpi.DpiScaleX), (int)(position.Y * dpi.DpiScaleY), 0,
 				ToButtonState(System.Windows.Input.Mouse.LeftButton), ToButtonState(System.Windows.Input.Mouse.MiddleButton), ToButtonState(System.Windows.Input.Mouse.RightButton),
 				Microsoft.Xna.Framework.Input.ButtonState.Released, Microsoft.Xna.Framework.Input.ButtonState.Released);
 
