@@ -43,17 +43,17 @@ namespace PrivoTo.Tests {
 		public async Task UploadErrorReportArrivesAsAZipOfItsEntries() {
 			var filePath = Path.Combine(this.reportDirectory, "attached.f3d");
 			File.WriteAllBytes(filePath, new byte[] { 1, 2, 3 });
-			var project = new ErrorReportProject();
-			project.AddEntry("info.txt", Encoding.UTF8.GetBytes("Version: 1.0"));
-			project.AddEntry("attached.f3d", File.ReadAllBytes(filePath));
+			using var project = new ErrorReportProject();
+			project.AddEntry("info.txt", new MemoryStream(Encoding.UTF8.GetBytes("Version: 1.0")));
+			project.AddEntry("attached.f3d", File.OpenRead(filePath));
 			using (var session = this.NewSession(this.server.Url))
 				await session.UploadErrorReport(project);
 			var zipPath = Assert.Single(Directory.GetFiles(this.reportDirectory, "*.zip"));
 			using (var zip = ZipFile.OpenRead(zipPath)) {
-				using (var reader = new StreamReader(zip.GetEntry("info.txt").Open()))
+				using (var reader = new StreamReader(zip.GetEntry("errorReport/info.txt").Open()))
 					Assert.Equal("Version: 1.0", reader.ReadToEnd());
 				var data = new MemoryStream();
-				using (var stream = zip.GetEntry("attached.f3d").Open())
+				using (var stream = zip.GetEntry("errorReport/attached.f3d").Open())
 					stream.CopyTo(data);
 				Assert.Equal(new byte[] { 1, 2, 3 }, data.ToArray());
 			}

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Zennorio.Core;
+using Zennorio.Core.ErrorReport;
 using ImpedRender.Library;
 
 namespace LayoutRender.WindowsDX
