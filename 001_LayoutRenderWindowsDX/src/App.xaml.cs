@@ -27,6 +27,9 @@ namespace LayoutRender.WindowsDX
 				FLog.Warn("The application data folder could not be created.", ex);
 			}
 
+			// Error reports go to the error-report server on this machine (stubs/ErrorReportServer).
+			PrivoToErrorReport.ApiBaseUrl = "http://127.0.0.1:5656";
+
 			AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 			TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
