@@ -90,6 +90,14 @@ namespace ImpedRender.Library
             return stream;
         }
 
+        /// <summary>
+        /// The last frame's pixels, row by row, four bytes each (R, G, B, A): the main window shows them.
+        /// </summary>
+        public void GetPixels(byte[] rgba)
+        {
+            this.target.GetData(rgba);
+        }
+
         private void PrepareTarget()
         {
             if (this.target != null && this.target.Width == this.Width && this.target.Height == this.Height)
