@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using ImpedRender.Library;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
@@ -10,18 +12,14 @@ using Zennorio.Core;
 
 namespace PrivoTo.Tests {
 	public class CoreTests {
-		private sealed class LineRecorder : IProgress<string> {
-			public readonly List<string> Lines = new List<string>();
-			public void Report(string value) { lock (this.Lines) this.Lines.Add(value); }
-		}
-
 		[Fact]
-		public async Task ProcessGetsItsInputAndReportsOutputAndEnd() {
-			var lines = new LineRecorder();
+		public async Task ProcessGetsItsInputAndReportsProgressAndEnd() {
+			var progress = new ConcurrentQueue<int>();
 			var process = await BackgroundProcess.StartAsync("/bin/sh", captureStandardOutput: true, workingDirectory: Path.GetTempPath(),
-				standardInput: "echo Progress: 50\necho got value\nexit 3\n", prog: lines);
+				standardInput: "echo Progress: 50\necho got value\nexit 3\n", prog: new BackgroundProcessProgress(progress.Enqueue));
 			await process.Task;
-			Assert.Equal(new[] { "Progress: 50", "got value" }, lines.Lines);
+			for (int i = 0; i < 100 && progress.IsEmpty; i++) await Task.Delay(20);
+			Assert.Equal(new[] { 50 }, progress);
 			var startEnd = (BackgroundProcess.StartEndInfo)process.StartEnd;
 			Assert.False(startEnd.End.Success);
 			Assert.Equal(3, startEnd.End.ExitCode);
