@@ -10,8 +10,8 @@ namespace LayoutRender.WindowsDX
 {
 	/// <summary>
 	/// Starts the program: the log goes beside the settings, every unhandled exception reaches
-	/// MainWindow.HandleException, the main window opens, and error reports kept from earlier runs
-	/// are sent.
+	/// MainWindow.HandleException, the main window opens (and runs the command line's command, if
+	/// any), and error reports kept from earlier runs are sent.
 	/// </summary>
 	public partial class App : Application
 	{
@@ -33,11 +33,23 @@ namespace LayoutRender.WindowsDX
 			AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 			TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
 
+			// On parse errors the program starts as without a command.
+			CommandLine commandLine = CommandLine.Parse(out var parsingErrors);
+			if (commandLine == null)
+			{
+				FLog.Warn("The command line could not be parsed: " + string.Join(", ", parsingErrors));
+			}
+
 			try
 			{
 				var window = new MainWindow();
 				this.MainWindow = window;
 				window.Show();
+
+				if (commandLine?.Command == CommandLine.BasicOperations.ReadSaveExit)
+				{
+					window.BeginReadSaveExit(commandLine.OutputFilePath);
+				}
 			}
 			catch (Exception ex)
 			{

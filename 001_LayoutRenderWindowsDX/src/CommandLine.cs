@@ -42,11 +42,13 @@ namespace LayoutRender.WindowsDX
         )]
         public CommandLine.BasicOperations Command { get; set; }
 
-        public static CommandLine Parse(out List<Error> parsingErrors)
+        public static CommandLine Parse(out List<Error> parsingErrors, string[] args = null)
         {
             using (Parser parser = new Parser(settings =>
             {
                 settings.AutoVersion = false;
+                // --VirtualDevice is read by MeasurementViewModel itself, so unknown options are no error.
+                settings.IgnoreUnknownArguments = true;
                 // Fixed culture so option values parse the same on every machine locale.
                 settings.ParsingCulture = CultureInfo.GetCultureInfo("en-US");
             }))
@@ -57,7 +59,7 @@ namespace LayoutRender.WindowsDX
                 parsingErrors = errorList;
                 // Environment.GetCommandLineArgs puts the program path first, so value 0 takes it
                 // and a project file, if given, lands in value 1.
-                return parser.ParseArguments<CommandLine>(Environment.GetCommandLineArgs()).MapResult(
+                return parser.ParseArguments<CommandLine>(args ?? Environment.GetCommandLineArgs()).MapResult(
                         (CommandLine result) => result,
                         (IEnumerable<Error> errors) =>
                         {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
+using Zennorio.Core;
 using Zennorio.FLog;
 using Zennorio.WinForms.Utils;
 using ImpedRender.Library;
@@ -28,6 +29,7 @@ namespace LayoutRender.WindowsDX
 		private readonly MainViewModel viewModel;
 		private WriteableBitmap frame;
 		private byte[] framePixels;
+		private bool isReadSaveExit;
 
 		public MainWindow()
 		{
@@ -74,7 +76,12 @@ namespace LayoutRender.WindowsDX
 
 		private void Window_Closing(object sender, CancelEventArgs e)
 		{
-			this.viewModel.NotifyUserIfProjectChangedAndOptionallySave(out bool abort);
+			// The unattended run has saved what it could and asks nothing.
+			bool abort = false;
+			if (!this.isReadSaveExit)
+			{
+				this.viewModel.NotifyUserIfProjectChangedAndOptionallySave(out abort);
+			}
 			if (abort)
 			{
 				e.Cancel = true;
@@ -97,6 +104,81 @@ namespace LayoutRender.WindowsDX
 			var bounds = this.WindowState == WindowState.Normal ? new Rect(this.Left, this.Top, this.Width, this.Height) : this.RestoreBounds;
 			this.viewModel.SettingsVM.LastMainWindowArea = new WindowRect(bounds.Left, bounds.Top, bounds.Width, bounds.Height, this.WindowState == WindowState.Maximized);
 			this.viewModel.SettingsVM.Save();
+		}
+
+		/// <summary>
+		/// The scheduler's unattended run (--command ReadSaveExit), on the project loaded from the
+		/// command line: one reading of the current layer; once the measurement is back at
+		/// Disconnected, the project is saved to outputFilePath if the reading produced measurements,
+		/// and the program exits with 0 if the output was written, else 1.
+		/// </summary>
+		public void BeginReadSaveExit(string outputFilePath)
+		{
+			this.isReadSaveExit = true;
+			var measurement = this.viewModel.ProjectViewModel.CurrentLayer.MeasurementViewModel;
+			PropertyChangedEventHandler onChanged = null;
+			onChanged = (sender, e) =>
+			{
+				if (e.PropertyName == nameof(MeasurementViewModel.Status) && measurement.Status == MeasurementViewModel.StatusOptions.Disconnected)
+				{
+					// A first-command timeout passes Disconnected and posts its retry: checked behind it.
+					this.uiHandler.BeginInvoke(() =>
+					{
+						if (measurement.Status != MeasurementViewModel.StatusOptions.Disconnected) return;
+						measurement.PropertyChanged -= onChanged;
+						// Only a reading that read every row of the order ends as Finished; its
+						// measurements are in the project by the time it is Disconnected.
+						bool measured = measurement.ReadingVM?.TaskStopReason == ReadingViewModel.StopReason.Finished;
+						this.EndReadSaveExit(measured ? outputFilePath : null);
+					});
+				}
+			};
+
+			// Started once the load's posted work has run.
+			this.uiHandler.BeginInvoke(() =>
+			{
+				if (MainViewModel.CommandLineProjectPath == null || !this.viewModel.ProjectViewModel.CurrentLayer.SensorLayoutViewModel.ShapeHasValidParameters)
+				{
+					FLog.Error("ReadSaveExit: no project with a valid sensor layout was loaded.");
+					this.EndReadSaveExit(null);
+					return;
+				}
+
+				measurement.PropertyChanged += onChanged;
+				measurement.StartCommand.Execute(null);
+				if (measurement.Status == MeasurementViewModel.StatusOptions.Disconnected)
+				{
+					// No reading started (no device set in the options, or no measurement order).
+					measurement.PropertyChanged -= onChanged;
+					this.EndReadSaveExit(null);
+				}
+			});
+		}
+
+		private void EndReadSaveExit(string outputFilePath)
+		{
+			int exitCode = 1;
+			if (!string.IsNullOrEmpty(outputFilePath))
+			{
+				try
+				{
+					string path = Path.GetFullPath(outputFilePath);
+					var storage = new DotNetStorage(Path.GetDirectoryName(path));
+					this.viewModel.ProjectViewModel.SetProjectFile(storage, storage.RootDirectory.Combine(Path.GetFileName(path), false));
+					this.viewModel.ProjectViewModel.SaveProject();
+					exitCode = 0;
+				}
+				catch (Exception ex)
+				{
+					FLog.Error("ReadSaveExit: the project could not be saved to " + outputFilePath, ex);
+				}
+			}
+			else
+			{
+				FLog.Error("ReadSaveExit: the reading produced no measurements, or no --output was given; nothing saved.");
+			}
+
+			Application.Current.Shutdown(exitCode);
 		}
 
 		private void Window_Closed(object sender, EventArgs e)
