@@ -30,9 +30,9 @@ namespace PrivoTo.Tests {
 		public async Task KillByPathEndsARunningInstance() {
 			var dir = Directory.CreateTempSubdirectory().FullName;
 			var exe = Path.Combine(dir, "solverstub");
-			File.Copy("/bin/sleep", exe);
+			File.Copy("/bin/sh", exe);
 			File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-			var process = await BackgroundProcess.StartAsync(exe, false, dir, null, null);
+			var process = await BackgroundProcess.StartAsync(exe, false, dir, "sleep 30\n", null);
 			Assert.False(process.End.HasValue);
 			BackgroundProcess.Kill(exe);
 			Assert.Same(process.Task, await Task.WhenAny(process.Task, Task.Delay(5000)));
