@@ -59,13 +59,16 @@ namespace ImpedRender.Library.Model {
 				foreach (var fileName in MeasurementFileNames) {
 					var filePath = Path.Combine(directoryPath, fileName);
 					if (File.Exists(filePath)) {
-						DataFiles.PrepareAddFile(new MemoryStream(File.ReadAllBytes(filePath)), fileName, overwriteIfExists: true);
+						var content = File.ReadAllBytes(filePath);
+						DataFiles.PrepareAddFile(new MemoryStream(content), fileName, overwriteIfExists: true);
+						if (fileName == FileNames.MeasurementData) {
+							measurementCount = CountValueLines(new MemoryStream(content));
+						}
 					} else {
 						DataFiles.PrepareDeleteFile(fileName);
 					}
 				}
 				measuredSensorCount = layer.SensorCount;
-				measurementCount = CountValueLines(File.OpenRead(Path.Combine(directoryPath, FileNames.MeasurementData)));
 			}
 			MarkAsChanged();
 
