@@ -85,6 +85,11 @@ namespace LayoutRender.WindowsDX
             OnViewChanged(RenderViewOptions.SensorsOnly);
 
             EvaluationVM = new EvaluationViewModel(this.uiHandler, this, sensorGame);
+            // The menus and the status bar follow IsBusy, which includes the evaluation's.
+            EvaluationVM.PropertyChanged += (sender, e) =>
+            {
+                if (string.Equals(e.PropertyName, nameof(EvaluationViewModel.IsBusy), StringComparison.Ordinal)) RaisePropertyChanged(nameof(IsBusy));
+            };
 
             // load user project from command line, if specified
             string commandLineProjectPath = CommandLineProjectPath;
@@ -459,6 +464,8 @@ namespace LayoutRender.WindowsDX
                     UpdateRenderer();
                 }, ShowOptionsWindowCommand);
 
+            // The new layer shows the view of the selected tab, as a tab change does.
+            OnViewChanged(selectedTabIndex < 2 ? RenderViewOptions.SensorsOnly : RenderViewOptions.Full2D);
             UpdateRenderer();
         }
 
@@ -511,8 +518,8 @@ namespace LayoutRender.WindowsDX
             RaisePropertyChanged(nameof(NumTriangles));
 
             // The scale is taken from the loaded layer's resistances, not from the raw output
-            // data.
-            ScaleAllColorSchemes(true, false);
+            // data; a manual scale is kept.
+            if (AutoScaleColorSchemes) ScaleAllColorSchemes(true, false);
 
             ProjectViewModel.MarkProjectAsUnchanged();
         }
@@ -675,8 +682,8 @@ namespace LayoutRender.WindowsDX
             LatestRawData = DatReader.ReadFrom(OutputViewModel.OutputDirectoryPath);
 
             // The scale must be set before LoadLegacyData, which builds the render data with the
-            // selected scheme.
-            ScaleAllColorSchemes(false, true);
+            // selected scheme; a manual scale is kept.
+            if (AutoScaleColorSchemes) ScaleAllColorSchemes(false, true);
 
             ProjectViewModel.LoadLegacyData(OutputViewModel.OutputDirectoryPath, LatestRawData, SelectedColorScheme?.Scheme);
         }

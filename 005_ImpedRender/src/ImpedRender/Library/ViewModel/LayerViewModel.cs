@@ -124,6 +124,7 @@ namespace ImpedRender.Library.ViewModel
 
             // The shape type is switched first and then each parameter is copied, so the layout
             // ends up equal to the given shape and does not keep the same instance.
+            int oldSensorCount = layer.SensorCount;
             layer.SensorLayout.ChangeSensorShape(shape.GetType(), shape.SensorCount);
             foreach (var paramName in shape.ParameterNames)
             {
@@ -132,6 +133,13 @@ namespace ImpedRender.Library.ViewModel
 
             // The layout view-model reads the parameters again only after they have all been set.
             this.SensorLayoutViewModel.UpdateShapeParameters();
+
+            // A changed count is told as the SensorCount setter tells it.
+            if (layer.SensorCount != oldSensorCount)
+            {
+                this.RaisePropertyChanged("SensorCount");
+                this.SensorCountChanged?.Invoke();
+            }
         }
         #endregion
 
