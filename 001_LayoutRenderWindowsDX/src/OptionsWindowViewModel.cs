@@ -10,7 +10,8 @@ namespace LayoutRender.WindowsDX
 {
 	/// <summary>
 	/// The options dialog: the PrivoTo device (serial ports only), the caliper's automatic search
-	/// or manual device (serial ports and Bluetooth LE calipers found while the dialog is open),
+	/// or manual device (serial ports with a caliper's Bluetooth name and Bluetooth LE calipers
+	/// found while the dialog is open),
 	/// and the remembered answer of the import question. OK writes them to the settings and saves.
 	/// </summary>
 	public class OptionsWindowViewModel : PropertyChangedBase
@@ -147,11 +148,13 @@ namespace LayoutRender.WindowsDX
 
 			var items = this.listBuilder.ToArray(false);
 			var serialItems = items.Where(item => !item.SerialInfo.IsBLE).ToArray();
+			// The caliper takes a serial port only under a caliper's Bluetooth name.
+			var caliperItems = items.Where(item => item.SerialInfo.IsBLE || BluetoothCaliperViewModel.IsValidBluetoothClassicCaliperName(item.BluetoothName)).ToArray();
 
 			this.privoToDevices = serialItems.Select(item => item.SerialInfo).ToArray();
-			this.caliperDevices = items.Select(item => item.SerialInfo).ToArray();
+			this.caliperDevices = caliperItems.Select(item => item.SerialInfo).ToArray();
 			this.PrivoToDeviceNames = serialItems.Select(item => item.DisplayName).ToArray();
-			this.CaliperDeviceNames = items.Select(item => item.DisplayName).ToArray();
+			this.CaliperDeviceNames = caliperItems.Select(item => item.DisplayName).ToArray();
 
 			this.selectedPrivoToDeviceIndex = -1;
 			this.selectedCaliperDeviceIndex = -1;
@@ -166,10 +169,14 @@ namespace LayoutRender.WindowsDX
 				this.settingsVM.LastPrivoToDevice = this.privoToDevices[this.SelectedPrivoToDeviceIndex];
 			}
 
-			this.settingsVM.UseManualBluetoothCaliperPort = this.UseManualBluetoothCaliperPort;
 			if (this.SelectedCaliperDeviceIndex >= 0)
 			{
 				this.settingsVM.LastManualCaliperDevice = this.caliperDevices[this.SelectedCaliperDeviceIndex];
+			}
+			// The manual flag needs a device to go with it.
+			if (this.settingsVM.LastManualCaliperDevice != null)
+			{
+				this.settingsVM.UseManualBluetoothCaliperPort = this.UseManualBluetoothCaliperPort;
 			}
 
 			this.settingsVM.ImportOverwriteQuestionAnswer = this.SelectedImportQuestionAnswerIndex == 0 ? (bool?)null : this.SelectedImportQuestionAnswerIndex == 1;
