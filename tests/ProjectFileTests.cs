@@ -94,6 +94,17 @@ namespace PrivoTo.Tests {
 		}
 
 		[Fact]
+		public void SaveThatCannotCreateItsTargetLeavesTheLogsForTheNextSave() {
+			var project = NewProject(out _, out var logs);
+			logs.AppendLine("once");
+			var target = Directory.CreateDirectory(Path.Combine(this.dir, "oak.fae"));
+			Assert.ThrowsAny<Exception>(() => project.File.Save());
+			target.Delete();
+			project.File.Save();
+			Assert.Single(ReadEntry("privoToReadingLogs/logs.csv").Split('\n', StringSplitOptions.RemoveEmptyEntries));
+		}
+
+		[Fact]
 		public void ComponentVersionNotKnownIsRefused() {
 			NewProject(out _, out _).File.Save();
 			using (var zip = ZipFile.Open(Path.Combine(this.dir, "oak.fae"), ZipArchiveMode.Update)) {

@@ -74,7 +74,8 @@ namespace LayoutRender.WindowsDX
             SettingsVM = new SettingsViewModel(this.uiHandler, Path.Combine(OutputViewModel.PersistentAppDataDirectoryPath, "settings.json"));
             SettingsVM.Load();
 
-            ShowOptionsWindowCommand = new DelegateCommand(ShowOptionsWindow);
+            // The unattended run opens no Options window, so a Start without a device returns at once.
+            ShowOptionsWindowCommand = new DelegateCommand(ShowOptionsWindow, () => !IsReadSaveExit);
 
             // event handling for class internals; subscribed before the first project is created,
             // so that project is wired like every later one
@@ -965,6 +966,11 @@ namespace LayoutRender.WindowsDX
         public string WindowTitle => "Zennorio PrivoTo v" + AppVersion + " - " + ProjectViewModel.WindowTitleFileName;
 
         public DelegateCommand ShowOptionsWindowCommand { get; }
+
+        /// <summary>
+        /// The scheduler's unattended run (--command ReadSaveExit) is under way.
+        /// </summary>
+        internal bool IsReadSaveExit { get; set; }
 
         private void ShowOptionsWindow()
         {

@@ -29,7 +29,6 @@ namespace LayoutRender.WindowsDX
 		private readonly MainViewModel viewModel;
 		private WriteableBitmap frame;
 		private byte[] framePixels;
-		private bool isReadSaveExit;
 
 		public MainWindow()
 		{
@@ -78,7 +77,7 @@ namespace LayoutRender.WindowsDX
 		{
 			// The unattended run has saved what it could and asks nothing.
 			bool abort = false;
-			if (!this.isReadSaveExit)
+			if (!this.viewModel.IsReadSaveExit)
 			{
 				this.viewModel.NotifyUserIfProjectChangedAndOptionallySave(out abort);
 			}
@@ -114,7 +113,7 @@ namespace LayoutRender.WindowsDX
 		/// </summary>
 		public void BeginReadSaveExit(string outputFilePath)
 		{
-			this.isReadSaveExit = true;
+			this.viewModel.IsReadSaveExit = true;
 			var measurement = this.viewModel.ProjectViewModel.CurrentLayer.MeasurementViewModel;
 			PropertyChangedEventHandler onChanged = null;
 			onChanged = (sender, e) =>
@@ -149,6 +148,7 @@ namespace LayoutRender.WindowsDX
 				if (measurement.Status == MeasurementViewModel.StatusOptions.Disconnected)
 				{
 					// No reading started (no device set in the options, or no measurement order).
+					FLog.Error("ReadSaveExit: no reading started: no PrivoTo device with a present port is set in the options, or no measurement order could be written.");
 					measurement.PropertyChanged -= onChanged;
 					this.EndReadSaveExit(null);
 				}
@@ -325,9 +325,10 @@ namespace LayoutRender.WindowsDX
 
 		/// <summary>
 		/// Logs the exception and makes an error report of it on the UI thread: the callback may
-		/// add to it, the error report window asks whether to send it, and it is sent, or kept to
-		/// be sent at the next start. A fatal error's report is kept before this returns, as the
-		/// process may end right after. Never throws.
+		/// add to it, the error report window asks whether to send it, and it is sent, dropped when
+		/// the window was closed without Send, or kept to be sent at the next start. A fatal
+		/// error's report is kept before this returns, as the process may end right after. Never
+		/// throws.
 		/// </summary>
 		private static void HandleException(Exception ex, bool isFatalError, bool showGui, string guiState, Action<PrivoToErrorReport> prepareReport)
 		{
@@ -368,6 +369,7 @@ namespace LayoutRender.WindowsDX
 				prepareReport?.Invoke(report);
 
 				bool send = false;
+				bool declined = false;
 				// One report window at a time; a report raised meanwhile is kept without asking.
 				if (showGui && !isReportWindowOpen && Application.Current != null)
 				{
@@ -381,6 +383,7 @@ namespace LayoutRender.WindowsDX
 							window.Owner = owner;
 						}
 						send = window.ShowDialog() == true;
+						declined = !send;
 					}
 					finally
 					{
@@ -392,7 +395,7 @@ namespace LayoutRender.WindowsDX
 				{
 					await report.TrySaveAndSendAsync(CancellationToken.None);
 				}
-				else
+				else if (!declined || isFatalError)
 				{
 					report.TrySave();
 				}

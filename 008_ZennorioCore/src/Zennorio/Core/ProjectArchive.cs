@@ -99,6 +99,9 @@ namespace Zennorio.Core
                 {
                     throw new InvalidOperationException("The project cannot be saved: a required component is not complete!");
                 }
+                // The target is opened before the components prepare, so a target that cannot be
+                // opened changes nothing.
+                var output = storage.Create(path);
                 var changeCounts = all.Select(component => component.ChangeCount).ToArray();
                 var saved = all.Where(component => component.IsRequiredComponent || component.CanSave).ToArray();
 
@@ -130,7 +133,7 @@ namespace Zennorio.Core
                         sources[component.ComponentName + "/" + file.Name] = file;
                     }
                 }
-                this.zipFactory.Write(storage.Create(path), new[] { ManifestEntryName }.Concat(sources.Keys), (entryName, entry) =>
+                this.zipFactory.Write(output, new[] { ManifestEntryName }.Concat(sources.Keys), (entryName, entry) =>
                 {
                     if (entryName == ManifestEntryName)
                     {
