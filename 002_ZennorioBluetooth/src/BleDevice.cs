@@ -84,6 +84,10 @@ namespace Zennorio.Bluetooth {
 			try {
 				BluetoothSettings.RaiseDebugLog("BluetoothLEDevice.FromIdAsync", null);
 				await BtApiSemaphore.ExecuteAsync(async () => {
+					// An overlapping call may have opened the device while this one waited.
+					if (LEDevice != null) {
+						return;
+					}
 					// FromIdAsync returns null when the device cannot be opened, for example when
 					// access is denied.
 					var device = await BluetoothLEDevice.FromIdAsync(DeviceInfo.Id);

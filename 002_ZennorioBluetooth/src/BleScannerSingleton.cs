@@ -99,10 +99,12 @@ namespace Zennorio.Bluetooth
                     throw;
                 }
             }
-
-            // Started even when the watcher failed to start, so the tick can retry once the radio
-            // comes back.
-            this.restartTimer.Restart(true);
+            finally
+            {
+                // Started even when the watcher failed to start, so the tick can retry once the
+                // radio comes back or the failure has passed.
+                this.restartTimer.Restart(true);
+            }
         }
 
         private void OnLastListenerRemoved()
@@ -163,11 +165,15 @@ namespace Zennorio.Bluetooth
             try
             {
                 // A tick that has already been queued can still fire after the last listener is
-                // removed; this path stops the watcher and the timer again.
-                if (!this.IsScanning)
+                // removed; this path stops the watcher and the timer again. The check and the stop
+                // hold the lock, so a listener added meanwhile keeps its watcher.
+                lock (this.syncLock)
                 {
-                    this.OnLastListenerRemoved();
-                    return;
+                    if (!this.IsScanning)
+                    {
+                        this.OnLastListenerRemoved();
+                        return;
+                    }
                 }
 
                 bool latest = BluetoothRadio.HasDefaultRadio();
@@ -199,8 +205,16 @@ namespace Zennorio.Bluetooth
 
                 try
                 {
-                    BluetoothSettings.RaiseDebugLog("Restarting watcher because Bt. radio is on and there are listeners.");
-                    this.StartWatcher();
+                    // Under the lock, so a watcher is never started after the last listener left.
+                    lock (this.syncLock)
+                    {
+                        if (!this.IsScanning)
+                        {
+                            return;
+                        }
+                        BluetoothSettings.RaiseDebugLog("Restarting watcher because Bt. radio is on and there are listeners.");
+                        this.StartWatcher();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -403,8 +403,8 @@ namespace Zennorio.Bluetooth
                 }
 
                 // The do/while(false) gives a single exit: every break falls through to the
-                // reconnect step after the try, and only a completed subscription returns before
-                // it.
+                // reconnect step after the try; only a completed subscription, and an address that
+                // no retry can parse, return before it.
                 do
                 {
                     device = CurrentDevice;
@@ -417,7 +417,7 @@ namespace Zennorio.Bluetooth
                         StopUsingConnection();
 
                         ulong? btLong = BluetoothAddress.ToUInt64(config.DeviceAddress);
-                        if (!btLong.HasValue) { RaiseErrorLog($"Unable to parse bluetooth address! ({config.DeviceAddress})"); break; }
+                        if (!btLong.HasValue) { RaiseErrorLog($"Unable to parse bluetooth address! ({config.DeviceAddress})"); return; }
 
                         // By-address mode creates a fresh device on every attempt, and
                         // SetCurrentDevice disposes the previous one.

@@ -180,7 +180,7 @@ namespace Zennorio.Bluetooth
                     else
                     {
                         // device already connected
-                        raiseAdded = !device.IsAdded || device.Device.SetDeviceName(name);
+                        raiseAdded = !device.IsAdded | device.Device.SetDeviceName(name);
                     }
 
                     device.SetLastSeen();
@@ -245,7 +245,12 @@ namespace Zennorio.Bluetooth
         {
             try
             {
-                if (IsDisposed) return;
+                if (IsDisposed)
+                {
+                    // Disposal stopped the scan; the stop task still completes.
+                    tscStopped.TrySetResult(args.Error);
+                    return;
+                }
 
                 RaiseDebugLog($"BleAdv.Stopped {args.Error}");
 
