@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Zennorio.Core;
+using Zennorio.Utils;
 
 namespace PrivoTo.Tests {
 	public class CoreTests {
@@ -47,6 +48,17 @@ namespace PrivoTo.Tests {
 			Assert.Equal(info.End.Time, back.End.Time);
 			Assert.True(back.End.Success);
 			Assert.Equal("hiba = 0.5\n", back.End.StandardOutput);
+		}
+
+		[Fact]
+		public void FileLockedForAppendingIsWrittenAtItsEnd() {
+			var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "log.txt");
+			File.WriteAllText(path, "ab");
+			using (var locker = FileLocker.Lock(path, FileMode.Append))
+			using (var stream = locker.SimulateOpen(readOnly: false, startPos: SeekOrigin.Current)) {
+				stream.WriteByte((byte)'c');
+			}
+			Assert.Equal("abc", File.ReadAllText(path));
 		}
 
 		private sealed class Notifier : PropertyChangedBase {

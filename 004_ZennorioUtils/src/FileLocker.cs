@@ -473,8 +473,11 @@ namespace Zennorio.Utils
 
                 // FileShare.Read lets others read while the lock is held but refuses any other
                 // writer, whatever share they ask for. WriteThrough sends writes through the
-                // system cache to the device.
-                fs = new FileStream(fullPath, mode, FileAccess.ReadWrite, FileShare.Read, bufferSize: 4096, options: FileOptions.WriteThrough);
+                // system cache to the device. FileStream takes Append only with write-only access,
+                // so Append opens or creates the file for reading and writing and starts at its end.
+                fs = new FileStream(fullPath, mode == FileMode.Append ? FileMode.OpenOrCreate : mode, FileAccess.ReadWrite, FileShare.Read, bufferSize: 4096, options: FileOptions.WriteThrough);
+                if (mode == FileMode.Append)
+                    fs.Seek(0, SeekOrigin.End);
             }
             catch (Exception exc)
             {

@@ -162,7 +162,10 @@ namespace Zennorio.Utils
 			// https://docs.microsoft.com/en-us/windows/desktop/FileIO/naming-a-file#paths
 			if (!Path.IsPathRooted(trimmedPath))
 				return fullPath;
-			return ((trimmedPath.Length >= MAX_PATH) ? (Prefix + trimmedPath) : trimmedPath);
+			if (trimmedPath.Length < MAX_PATH)
+				return trimmedPath;
+			// A network share (\\server\share) takes the prefix's UNC form, \\?\UNC\server\share.
+			return trimmedPath.StartsWith(@"\\", StringComparison.Ordinal) ? (Prefix + @"UNC" + trimmedPath.Substring(1)) : (Prefix + trimmedPath);
 		}
 
 		public static string RemoveLongPathPrefix(string path)
@@ -172,6 +175,8 @@ namespace Zennorio.Utils
 			var normalPath = path.TrimStart();
 			if (!normalPath.StartsWith(Prefix, StringComparison.Ordinal))
 				return path;
+			if (normalPath.StartsWith(Prefix + @"UNC\", StringComparison.Ordinal))
+				return @"\" + normalPath.Substring(Prefix.Length + 3);
 			return normalPath.Substring(Prefix.Length);
 		}
 
