@@ -42,6 +42,19 @@ namespace PrivoTo.Tests {
 			await timer.StopAsync();
 		}
 
+		[Fact]
+		public async Task StartsThatOverlapLeaveOneLoopThatStopEnds() {
+			var timer = new SchedulerTimer { Interval = TimeSpan.FromMilliseconds(20) };
+			int ticks = 0;
+			timer.Tick += () => Interlocked.Increment(ref ticks);
+			await timer.StartAsync();
+			await Task.WhenAll(timer.StartAsync(), timer.StartAsync());
+			await timer.StopAsync();
+			var ticksAtStop = Volatile.Read(ref ticks);
+			await Task.Delay(300);
+			Assert.Equal(ticksAtStop, Volatile.Read(ref ticks));
+		}
+
 		[Theory]
 		[InlineData(0)]
 		[InlineData(-1)]

@@ -20,7 +20,8 @@ namespace PrivoTo.Scheduler {
 			this.intervalTimer = new Timer();
 			this.intervalTimer.Interval = TimeSpan.FromMinutes(1.0);
 			this.intervalTimer.Tick += this.OnIntervalTimerTick;
-			this.errors = new HashSet<string>(StringComparer.Ordinal);
+			// Both paths start unset, so they count as errors until they are chosen.
+			this.errors = new HashSet<string>(new[] { nameof(this.InputFilePath), nameof(this.OutputFilePath) }, StringComparer.Ordinal);
 			this.InputBrowseCommand = new DelegateCommand(this.OnInputBrowseClicked, () => !this.IsTimerRunning);
 			this.OutputBrowseCommand = new DelegateCommand(this.OnOutputBrowseClicked, () => !this.IsTimerRunning);
 			this.StartCommand = new DelegateCommand(this.OnTimerStartClicked, () => !this.IsTimerRunning && !this.HasErrors);

@@ -27,10 +27,11 @@ namespace PrivoTo.Scheduler {
 			// tick the same instance.
 			await this.StopAsync();
 			var newCts = new CancellationTokenSource();
-			var newTuple = Tuple.Create(newCts, new Task(this.BackgroundWork, newCts.Token, TaskCreationOptions.LongRunning));
-			// The tuple must be published before the task starts, because BackgroundWork reads it
-			// back through the field.
-			Set(ref this.taskTuple, newTuple);
+			var newTuple = Tuple.Create(newCts, new Task(() => this.BackgroundWork(newCts.Token), TaskCreationOptions.LongRunning));
+			// The tuple is published before the task starts, so IsRunning holds while the loop
+			// runs; the task always runs, so a stop right after the start ends it cleanly. A loop that another start published while this one waited for the stop is
+			// replaced, so it is cancelled too.
+			Set(ref this.taskTuple, newTuple)?.Item1?.Cancel();
 			newTuple.Item2.Start(TaskScheduler.Default);
 		}
 		public async Task StopAsync() {
@@ -47,10 +48,9 @@ namespace PrivoTo.Scheduler {
 		}
 		private static readonly TimeSpan MaxTickInterval = TimeSpan.FromMilliseconds(250.0);
 
-		private void BackgroundWork() {
+		private void BackgroundWork(CancellationToken cancellationToken) {
 			try {
-				var tuple = GetCopy(ref this.taskTuple);
-				while (!tuple.Item1.IsCancellationRequested) {
+				while (!cancellationToken.IsCancellationRequested) {
 					this.OnTick();
 					// Sleeps at most 250 ms so a cancel is noticed quickly; with 3 s left the
 					// sleep is 250 ms, with 100 ms left it is 100 ms.
