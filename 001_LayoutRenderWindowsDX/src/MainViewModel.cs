@@ -169,9 +169,9 @@ namespace LayoutRender.WindowsDX
                 oldLayerVM.RenderedViewChanged += OnCurrentLayer_RenderedViewChanged;
             }
 
-            // The sensor layout subscription is only refreshed when the layer reports a
-            // SensorLayoutViewModel change, not when the layer itself changes.
+            // The measurement and sensor layout subscriptions move to the new layer too.
             OnMeasurementViewModelChanged();
+            OnSensorLayoutViewModelChanged();
         }
 
         private void OnCurrentLayerPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -367,8 +367,8 @@ namespace LayoutRender.WindowsDX
                     ProjectViewModel.CurrentLayer.UpdateLayout(selectedLayerShape);
                     UpdateRenderer();
 
-                    // An imported layout is not treated as an unsaved change.
-                    ProjectViewModel.MarkProjectAsUnchanged();
+                    // An imported layout is an unsaved change, which the title shows.
+                    ProjectViewModel.UpdateProjectChangedStatus();
                     break;
                 }
             });

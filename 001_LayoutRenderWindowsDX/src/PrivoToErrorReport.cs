@@ -411,7 +411,8 @@ namespace LayoutRender.WindowsDX
 		private static string PrintProcessModules()
 		{
 			var result = new StringBuilder();
-			foreach (ProcessModule module in Process.GetCurrentProcess().Modules)
+			using var process = Process.GetCurrentProcess();
+			foreach (ProcessModule module in process.Modules)
 			{
 				AppendCsv(result, () => module.FileName);
 				result.Append(',');
