@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using ImpedRender.Library.Model;
 using ImpedRender.Library.SerialCommunication;
 using Xunit;
+using Zennorio.Bluetooth.Reflection;
 using Zennorio.Core;
 using Zennorio.Core.SerialPort;
 using Zennorio.Core.SerialPort.Caliper;
@@ -89,6 +93,75 @@ namespace PrivoTo.Tests {
 			Assert.Equal("Caliper_1A2B", merged[1].BluetoothName);
 			Assert.True(merged[1].IsBluetoothOutgoing);
 			Assert.False(merged[2].IsBluetoothOutgoing);
+		}
+
+		private sealed record BleResult(string BluetoothAddress, string LastNameSeen, bool IsVisible = true) : IBleSearchResultItem;
+
+		[Fact]
+		public void PreviouslySelectedCaliperIsListedOnceUnderItsOwnAddress() {
+			var list = new SerialDeviceInfo.ListBuilder();
+			list.SetPreviouslySelectedBleDevice("AA:01", "Caliper_A");
+			list.SetBleDevices(new IBleSearchResultItem[] { new BleResult("aa:01", "Caliper_A2"), new BleResult("BB:02", "Caliper_B") });
+			Assert.Equal(new[] { "Bluetooth: Caliper_A2", "Bluetooth: Caliper_B" }, Array.ConvertAll(list.ToArray(false), item => item.DisplayName));
+
+			// Another device is chosen while only the old one's search result is known.
+			list.SetPreviouslySelectedBleDevice("CC:03", "Caliper_C");
+			var item = Assert.Single(list.ToArray(false), entry => entry.SerialInfo.BleAddress != "BB:02");
+			Assert.Equal(("Bluetooth: Caliper_C", "CC:03"), (item.DisplayName, item.SerialInfo.BleAddress));
+		}
+
+		/// <summary>
+		/// Test helper: a serial port that opens under any name and never receives a line.
+		/// </summary>
+		public sealed class SilentPort : ITextSerialPortReader {
+			internal static int OpenCount;
+			public bool IsOpen { get; private set; }
+			public string PortName { get; private set; }
+			public event Action<SerialPortStatus> StatusChanged;
+
+			public void Open(SerialPortParameters parameters) {
+				PortName = parameters.PortName;
+				IsOpen = true;
+				Interlocked.Increment(ref OpenCount);
+				StatusChanged?.Invoke(SerialPortStatus.Open);
+			}
+
+			public int Read(char[] buffer, int startIndex, int count) {
+				Thread.Sleep(10);
+				throw new TimeoutException();
+			}
+
+			public void Dispose() {
+				if (IsOpen) Interlocked.Decrement(ref OpenCount);
+				IsOpen = false;
+			}
+		}
+
+		private static async Task<bool> WaitUntil(Func<bool> condition) {
+			for (int i = 0; i < 500 && !condition(); i++) await Task.Delay(10);
+			return condition();
+		}
+
+		[Fact]
+		public async Task CaliperSearchOpensAgainAfterACloseThatKeptItsPortAndClosesItsPortsAfterAFailure() {
+			var ui = new ImmediateUIThread();
+			var listener = new MultiPortTextListener<SilentPort>(ui, () => new[] { "COM7" });
+			Func<ISerialPortTextParser> parsers = () => new BluetoothCaliperParser(ui, RegexCompiler.Default);
+			listener.BeginOpen(parsers);
+			Assert.True(await WaitUntil(() => listener.Status == SerialPortStatus.Open));
+			listener.BeginClose(CloseReason.UserAction, disposeSerialPort: false, disposeParser: true);
+			Assert.True(await WaitUntil(() => listener.Status == SerialPortStatus.Closed));
+			listener.BeginOpen(parsers);
+			Assert.True(await WaitUntil(() => listener.Status == SerialPortStatus.Open));
+			listener.BeginClose(CloseReason.UserAction, disposeSerialPort: true, disposeParser: true);
+			Assert.True(await WaitUntil(() => listener.Status == SerialPortStatus.Closed && SilentPort.OpenCount == 0));
+
+			// The parser for the second port cannot be made: the first port's listener is closed.
+			int made = 0;
+			var failing = new MultiPortTextListener<SilentPort>(ui, () => new[] { "COM8", "COM9" });
+			failing.BeginOpen(() => ++made == 2 ? throw new InvalidOperationException() : parsers());
+			Assert.True(await WaitUntil(() => made == 2 && failing.Status == SerialPortStatus.Closed));
+			Assert.True(await WaitUntil(() => SilentPort.OpenCount == 0));
 		}
 	}
 }

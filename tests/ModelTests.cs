@@ -50,6 +50,15 @@ namespace PrivoTo.Tests {
 			irregular.SetParameter("3 - 4", 50);
 			Assert.False(irregular.HasValidParameters);
 			Assert.Empty(irregular.CoordinatesInCM);
+
+			// Taken over from a circle of radius 10 with 1 cm penetration depth, and then copied.
+			var fromCircle = new IrregularSensorLayout(8);
+			fromCircle.InitializeParameters(Create("circle", 8, ("C", 20 * Math.PI), ("PD", 1)));
+			Assert.Equal(9, fromCircle.MaxRadiusInCM, 3);
+			var copy = new IrregularSensorLayout(8);
+			copy.InitializeParameters(fromCircle);
+			Assert.True(copy.HasValidParameters);
+			Assert.Equal(9, copy.MaxRadiusInCM, 3);
 		}
 
 		[Fact]
@@ -88,6 +97,8 @@ namespace PrivoTo.Tests {
 			Assert.False(Histogram.From(thinning).HasLargeLastColumn);
 			var piledUp = thinning.Concat(Enumerable.Repeat(98f, 30)).ToArray();
 			Assert.True(Histogram.From(piledUp).HasLargeLastColumn);
+			// Evenly spread: every column holds as many as the last.
+			Assert.False(Histogram.From(Enumerable.Range(0, 100).Select(i => (float)i).ToArray()).HasLargeLastColumn);
 		}
 	}
 }

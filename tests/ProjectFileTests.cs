@@ -93,6 +93,34 @@ namespace PrivoTo.Tests {
 			Assert.Equal(new[] { "\"first\"", "\"second\"" }, lines.Select(line => line.Substring(line.IndexOf(',') + 1).TrimEnd()));
 		}
 
+		/// <summary>
+		/// Test helper: appends a log line while the project saves, as a reading on another thread may.
+		/// </summary>
+		private sealed class LogsDuringSave : ProjectComponentBase {
+			private readonly PrivoToReadingLogsComponent logs;
+			public LogsDuringSave(PrivoToReadingLogsComponent logs) : base("logsDuringSave", "logsDuringSave") { this.logs = logs; }
+			public override bool CanSave => true;
+			protected override void OnReset() { }
+			protected override void OnLoading(int componentFormatVersionFound, JObject json) { }
+			protected override void OnSaving(out int componentFormatVersion, out JObject json) {
+				componentFormatVersion = 1;
+				json = null;
+				this.logs.AppendLine("during save");
+			}
+			protected override void OnSaved() { }
+		}
+
+		[Fact]
+		public void LineLoggedWhileSavingIsWrittenByTheNextSave() {
+			var project = NewProject(out _, out var logs);
+			project.Components.Add(new LogsDuringSave(logs));
+			logs.AppendLine("before");
+			project.File.Save();
+			project.File.Save();
+			var lines = ReadEntry("privoToReadingLogs/logs.csv").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+			Assert.Equal(new[] { "\"before\"", "\"during save\"" }, lines.Select(line => line.Substring(line.IndexOf(',') + 1).TrimEnd()));
+		}
+
 		[Fact]
 		public void SaveThatCannotCreateItsTargetLeavesTheLogsForTheNextSave() {
 			var project = NewProject(out _, out var logs);

@@ -98,7 +98,8 @@ namespace ImpedRender.Library
 			float minWert = colors[0].Value, maxWert = colors[colors.Length - 1].Value;
 			ColorData[] newMappings = new ColorData[colors.Length];
 			for (int i = 0; i < newMappings.Length; i++)
-				newMappings[i] = new ColorData(((colors[i].Value - minWert) / (maxWert - minWert)) * (newMax - newMin) + newMin, colors[i].Color);
+				// A single colour has no range and goes to newMin.
+				newMappings[i] = new ColorData((maxWert > minWert ? (colors[i].Value - minWert) / (maxWert - minWert) : 0f) * (newMax - newMin) + newMin, colors[i].Color);
 			return new ColorScheme(newMappings);
 		}
 		public struct ColorData

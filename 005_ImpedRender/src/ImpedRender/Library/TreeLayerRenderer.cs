@@ -248,15 +248,17 @@ namespace ImpedRender.Library
 
             if (dataChanged || layout.HasChanged)
             {
+                // Read once, so data set while this rebuild runs keeps the flag for the next one.
+                var data = RawData;
                 // No data: drop the triangles so the hit test below reports NaN.
-                if (RawData == null)
+                if (data == null)
                 {
                     currentNormalizedTriangles = null;
                     triangleRenderer.UpdateData(null, false);
                 }
                 else
                 {
-                    currentNormalizedTriangles = Normalize(RawData.Triangles);
+                    currentNormalizedTriangles = Normalize(data.Triangles);
 
                     if (GradientRendering)
                     {
@@ -268,9 +270,9 @@ namespace ImpedRender.Library
                     triangleRenderer.UpdateData(currentNormalizedTriangles, ShowWireframe, layout.PaddedScale, layout.GetPaddedCenteringOffset(layout.PaddedScale, layout.PaddedScale));
                 }
 
-                // Cleared only after a successful rebuild; if the rebuild throws, it is tried
-                // again on the next Update.
-                dataChanged = false;
+                // Cleared only after a successful rebuild of the current data; if the rebuild
+                // throws, it is tried again on the next Update.
+                if (ReferenceEquals(data, RawData)) dataChanged = false;
             }
 
             // Check, if the mouse is over the viewport.

@@ -212,10 +212,10 @@ namespace ImpedRender.Library.FileFormats
                 for (var j = 0; j < triangles.Length; j++)
                 {
                     // Each triangle shares 3 corners with itself, so it adds 0 here. The sum is 0
-                    // only when no other triangle shares a corner, and then 1/0 gives infinity.
+                    // only when no other triangle shares a corner; that row is then left at 0.
                     sum += 2 * di(a[i, j], 2) + di(a[i, j], 1);
                 }
-                dInverse[i, i] = 1 / sum;
+                dInverse[i, i] = sum == 0 ? 0 : 1 / sum;
             }
 
             var i2 = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.CreateIdentity(triangles.Length);

@@ -68,9 +68,9 @@ namespace ImpedRender.Library.Model
             if(list.Count == 0)
                 throw new InvalidOperationException("Can not create boxplot from empty collection!");
 
-            // Results are cached until Add clears IsReady; RemoveOutliers does not clear it, so
-            // whiskers stay those computed before removal.
-            if(this.IsReady) return; // If already calculated, be no-op (in case user calls Calculate() multiple times)
+            // Results are cached until Add clears IsReady or the other kind of whiskers is asked
+            // for; RemoveOutliers does not clear it, so whiskers stay those computed before removal.
+            if(this.IsReady && this.isAdjusted == adjusted) return; // If already calculated, be no-op (in case user calls Calculate() multiple times)
 
             // The SortedArrayStatistics calls below require ascending input.
             list.Sort((x, y) => x.Key.CompareTo(y.Key));
@@ -180,8 +180,8 @@ namespace ImpedRender.Library.Model
             int nm = lower_values.Length;
             var maxAbsX = X.Select(value => Math.Abs(value)).Max();
             // Scaling by twice the largest magnitude keeps values within [-1, 1]; the kernel ratio
-            // does not change because both parts scale equally.
-            var delta = 2 * maxAbsX;
+            // does not change because both parts scale equally. All zeros need no scaling.
+            var delta = maxAbsX == 0 ? 1 : 2 * maxAbsX;
 
             // These alias the arrays above, so scaling overwrites them; each element is read
             // before it is written, so this is harmless.

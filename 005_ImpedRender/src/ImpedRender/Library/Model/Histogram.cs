@@ -19,18 +19,21 @@ namespace ImpedRender.Library.Model
 
 
             var min = values.Min();
+            var max = values.Max();
             // When every value is equal the width is zero and all samples land in the last column
             // through the equality check.
-            var bucketWidth = (values.Max() - min) / numColumns;
+            var bucketWidth = (max - min) / numColumns;
             var buckets = new Column[numColumns];
 
             for(int i = 0; i < buckets.Length; ++i)
             {
                 float columnStart = min + i * bucketWidth;
-                float columnEnd = columnStart + bucketWidth;
                 bool isLastColumn = i == buckets.Length - 1;
+                // Each end is computed as the next column's start, and the last column ends at the
+                // maximum, so rounding neither drops nor doubles a sample.
+                float columnEnd = isLastColumn ? max : min + (i + 1) * bucketWidth;
                 // The closing bound is inclusive only for the last column so that the maximum is
-                // counted; floating rounding of columnEnd can still drop it.
+                // counted.
                 var sampleCount = values.Where(v => columnStart <= v && (v < columnEnd || (v == columnEnd && isLastColumn))).Count();
                 buckets[i] = new Column(columnStart, columnEnd, sampleCount);
             }
@@ -61,8 +64,8 @@ namespace ImpedRender.Library.Model
                 Columns.Skip(Columns.Count() / 2).Select(c => c.SampleCount).ToList().ForEach(v => boxplot.Add(v, v));
                 boxplot.Calculate(false);
                 // The last column is part of the sample itself, so it is compared with a whisker
-                // it helped set.
-                return Columns.Last().SampleCount >= boxplot.UpperWhisker;
+                // it helped set; it counts as large only above it, so equal columns never do.
+                return Columns.Last().SampleCount > boxplot.UpperWhisker;
             }
         }
 

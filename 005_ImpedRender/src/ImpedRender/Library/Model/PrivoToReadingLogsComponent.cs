@@ -15,6 +15,7 @@ namespace ImpedRender.Library.Model {
 
 		private readonly object syncLock = new object();
 		private readonly List<LogEntry> unsavedEntries = new List<LogEntry>();
+		private int entriesBeingSaved;
 
 		private PrivoToReadingLogsComponent(string componentName = "privoToReadingLogs") : base(ComponentType, componentName) {}
 
@@ -54,8 +55,10 @@ namespace ImpedRender.Library.Model {
 		}
 		protected override void OnSaved() {
 			// Entries are only cleared once the save has completed; a failed save keeps them for
-			// the next attempt.
-			ClearUnsavedEntries();
+			// the next attempt. Only those written by OnSaving go; lines appended since stay.
+			lock (syncLock) {
+				unsavedEntries.RemoveRange(0, entriesBeingSaved);
+			}
 		}
 
 		private void ClearUnsavedEntries() {
@@ -90,6 +93,7 @@ namespace ImpedRender.Library.Model {
 			ms.Position = ms.Length;
 			using (var sw = new StreamWriter(ms, UTF8WithoutBom, bufferSize: 1024, leaveOpen: true)) {
 				lock (syncLock) {
+					entriesBeingSaved = unsavedEntries.Count;
 					foreach (var entry in unsavedEntries) {
 						// Each line is the UTC time in sortable format with a trailing Z, then the
 						// text in double quotes, e.g. 2020-01-02T03:04:05Z,"text".

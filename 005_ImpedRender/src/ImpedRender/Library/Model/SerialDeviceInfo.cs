@@ -209,12 +209,13 @@ namespace ImpedRender.Library.Model
             /// <summary>
             /// Keeps the previously selected device out of _bleDevices so ToArray lists it once, in
             /// its own slot. The last matching search result is remembered even after the device
-            /// drops out of later snapshots. An empty result set is stored as null.
+            /// drops out of later snapshots, as long as the previously selected address stays the
+            /// same. An empty result set is stored as null.
             /// </summary>
             private void RemovePreviouslySelectedBleDeviceFromBleSearchResults_NotLocked()
             {
                 prevBleDeviceSearchResult = _bleDevices?.FirstOrDefault(ble => IsSameBleAddress(ble.BluetoothAddress, this.previousBleDeviceAddress))
-                    ?? this.prevBleDeviceSearchResult;
+                    ?? (IsSameBleAddress(this.prevBleDeviceSearchResult?.BluetoothAddress, this.previousBleDeviceAddress) ? this.prevBleDeviceSearchResult : null);
 
                 this._bleDevices = _bleDevices?.Where(ble => !IsSameBleAddress(ble.BluetoothAddress, this.previousBleDeviceAddress)).ToArray();
                 if (_bleDevices?.Length == 0)
@@ -225,10 +226,11 @@ namespace ImpedRender.Library.Model
 
             private bool HasPreviouslySelectedBleDevice_NotLocked()
             {
-                // Both the address and the name must be non-empty, otherwise no previous-device
-                // entry is shown.
+                // The address must be non-empty, and so must the stored name unless a search
+                // result, which carries its own name, stands for the device; otherwise no
+                // previous-device entry is shown.
                 return (!string.IsNullOrEmpty(previousBleDeviceAddress)
-                    && !string.IsNullOrEmpty(previousBleDeviceName));
+                    && (!string.IsNullOrEmpty(previousBleDeviceName) || prevBleDeviceSearchResult != null));
             }
 
             private string GetComboBoxItemString(IBleSearchResultItem ble)

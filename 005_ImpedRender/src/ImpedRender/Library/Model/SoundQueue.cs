@@ -226,14 +226,16 @@ namespace ImpedRender.Library.Model
         public static WavPlayer LoadFromFile(string wavFilePath)
         {
             var player = new WavPlayer(new SoundPlayer(wavFilePath));
-            player.soundPlayer.Load();
+            try { player.soundPlayer.Load(); }
+            catch { player.Dispose(); throw; }
             return player;
         }
 
         public static WavPlayer LoadFromStream(Stream stream)
         {
             var player = new WavPlayer(new SoundPlayer(stream));
-            player.soundPlayer.Load();
+            try { player.soundPlayer.Load(); }
+            catch { player.Dispose(); throw; }
             return player;
         }
 

@@ -249,9 +249,11 @@ namespace ImpedRender.Library.ViewModel
         private bool? ManualComPortExists()
         {
             // Null means there is no manual COM port to check (automatic mode or a BLE device),
-            // which BeginListening treats as existing.
+            // which BeginListening treats as existing. Manual mode with no stored device has no
+            // port either, so the user is asked for one.
             if (!this.settingsVM.UseManualBluetoothCaliperPort) return null;
             var info = this.settingsVM.LastManualCaliperDevice;
+            if (info == null) return false;
             if (info.IsBLE) return null;
             return BluetoothCaliperViewModel.ComPortExists(info.PortName, true);
         }
@@ -280,8 +282,8 @@ namespace ImpedRender.Library.ViewModel
                     return;
                 }
                 bool? manualPortExists = this.ManualComPortExists();
-                // Only a definite false (manual classic port configured but absent) opens the
-                // options window; null and true continue.
+                // Only a definite false (manual classic port configured but absent, or no manual
+                // device stored) opens the options window; null and true continue.
                 if ((manualPortExists ?? true) == false)
                 {
                     if (this.showOptionsWndCommand.CanExecute(null))
@@ -296,9 +298,10 @@ namespace ImpedRender.Library.ViewModel
                 this.timeout.CancelAfter(BluetoothCaliperViewModel.MaxSearchDurationWithoutAnyData);
                 // Waits until the token fires, either from the no-data timeout or from
                 // BeginStopping, then closes the listener.
-                Task.Factory.StartNew(this.TimeoutWorker);
-                // A manual setting with no stored device matches neither branch, leaving status
-                // Searching with no listener.
+                var sessionTimeout = this.timeout;
+                Task.Factory.StartNew(() => this.TimeoutWorker(sessionTimeout));
+                // A manual setting with no stored device has opened the options window above, so
+                // one of the two branches runs.
                 if (this.settingsVM.UseManualBluetoothCaliperPort && this.settingsVM.LastManualCaliperDevice != null)
                 {
                     var textListener = new SerialPortTextListener<SerialPortOrBleCaliper>(uiHandler);
@@ -328,17 +331,24 @@ namespace ImpedRender.Library.ViewModel
             lock (this.syncLock)
             {
                 if (this.Status == StatusOption.Stopped) throw new InvalidOperationException("Invalid status: " + this.Status + "!");
-                // Cancelling also wakes TimeoutWorker, which calls BeginStopping again; that call
-                // throws only if the status is already Stopped, and is logged.
+                // Cancelling also wakes TimeoutWorker, which calls BeginStopping again only while
+                // this session has not closed yet.
                 this.timeout.Cancel();
                 this.portListener.BeginClose(closeReason, true, true);
             }
         }
 
-        private void TimeoutWorker()
+        private void TimeoutWorker(CancellationTokenSource sessionTimeout)
         {
-            this.timeout.Token.WaitHandle.WaitOne();
-            try { this.BeginStopping(CloseReason.Finished); }
+            sessionTimeout.Token.WaitHandle.WaitOne();
+            try
+            {
+                lock (this.syncLock)
+                {
+                    // A session that has closed, or a newer one, is left alone.
+                    if (this.timeout == sessionTimeout) this.BeginStopping(CloseReason.Finished);
+                }
+            }
             catch (Exception ex)
             {
                 ErrorReportSource.CreateFrom(ex, true);
@@ -386,8 +396,10 @@ namespace ImpedRender.Library.ViewModel
                                 this.Status = StatusOption.Stopped;
                                 // Clears the listener and disposes the timeout only here, on
                                 // Closed, so BeginStopping may still use both until the port has
-                                // closed.
+                                // closed. Cancelling first wakes TimeoutWorker, which then finds
+                                // the session over.
                                 this.portListener = null;
+                                this.timeout.Cancel();
                                 this.timeout.Dispose();
                                 this.timeout = null;
                                 this.StartStopButtonText = "Start";

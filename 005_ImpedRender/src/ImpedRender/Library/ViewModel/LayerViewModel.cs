@@ -222,8 +222,10 @@ namespace ImpedRender.Library.ViewModel
         internal void OnProjectLoaded()
         {
             // Rebuilt so it picks up the layout that was just loaded, with isLoading true. The old
-            // instance is replaced without being disposed.
+            // instance is disposed, and the new one forwards its shape changes as the first did.
+            this.SensorLayoutViewModel.Dispose();
             this.SensorLayoutViewModel = new SensorLayoutViewModel(uiHandler, this, settingsVM, layer.SensorLayout, appExecutableDirectoryPath, showOptionsWndCommand, isLoadingProjectFile: true);
+            this.SensorLayoutViewModel.ShapeChanged += (s, e) => { this.RaiseRenderedViewChanged(); };
             this.RaisePropertyChanged("SensorLayoutViewModel");
 
             this.MeasurementViewModel.OnProjectLoaded();

@@ -542,6 +542,8 @@ namespace ImpedRender.Library.ViewModel
 
                 this.measurementOrder = null;
 
+                this.Status = StatusOptions.Disconnected;
+
                 return;
             }
 
@@ -583,6 +585,11 @@ namespace ImpedRender.Library.ViewModel
             {
                 this.ReadingVM.AppendLog("Failed to open serial port!");
 
+                // StopReading cancels the pause through AbortSerialPortOpenDelay, and then no
+                // retry is made.
+                CancellationTokenSource retryDelayCts = new CancellationTokenSource();
+                Interlocked.Exchange(ref this.serialPortOpenDelayCts, retryDelayCts)?.Cancel();
+
                 System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Func<Task>(async () =>
                 {
                     try
@@ -590,7 +597,14 @@ namespace ImpedRender.Library.ViewModel
                         // The retry is made after a fixed 5 second pause. Each failed attempt
                         // raises NumPortOpenTries, and BeginReading stops retrying once the count
                         // reaches MaxRetriesOnPortOpenFailure, which is 10.
-                        await Task.Delay(SerialPortOpenDelay);
+                        try
+                        {
+                            await Task.Delay(SerialPortOpenDelay, retryDelayCts.Token);
+                        }
+                        catch (TaskCanceledException)
+                        {
+                            return;
+                        }
 
                         // The status is reset silently so that the BeginReading call below passes
                         // its Disconnected check. A Disconnected notification is never raised in
@@ -647,12 +661,17 @@ namespace ImpedRender.Library.ViewModel
             this.ReadingVM?.AbortReading();
 
             // Clearing ReadingVM disposes the old instance, and that runs on a worker thread so
-            // the caller, often the UI thread, is not blocked.
+            // the caller, often the UI thread, is not blocked. A session started meanwhile keeps
+            // its own instance.
+            ReadingViewModel stoppedReadingVM = this.ReadingVM;
             Task.Run(() =>
             {
                 try
                 {
-                    this.ReadingVM = null;
+                    if (this.ReadingVM == stoppedReadingVM)
+                    {
+                        this.ReadingVM = null;
+                    }
                 }
                 catch (Exception e)
                 {

@@ -80,7 +80,7 @@ namespace ImpedRender.Library.ViewModel
                 cancelButtonCts.Cancel();
                 // This blocks the calling thread until TalkToHardware has returned, and that
                 // includes its finally block.
-                if (task != null && task.Status == TaskStatus.Running)
+                if (task != null && !task.IsCompleted)
                     task.GetAwaiter().GetResult();
                 cancelButtonCts.Dispose();
                 task?.Dispose();
@@ -88,6 +88,7 @@ namespace ImpedRender.Library.ViewModel
                 Starting = null;
                 Stopped = null;
                 Reading = null;
+                Read = null;
                 ClearPropertyChanged();
                 lock (syncLock)
                 {
@@ -542,11 +543,11 @@ namespace ImpedRender.Library.ViewModel
         {
             if (errorException != null && newStopReason != StopReason.Error)
                 throw new ArgumentException("Exceptions can only be specified for StopReason.Error!");
-            Interlocked.CompareExchange(ref stopReason, (int)newStopReason, (int)StopReason.BeforeStop);
             // Only the first reason recorded after BeforeStop is kept, so an Error raised while a
             // user abort is being processed cannot replace UserAction. Finished at the end of a
-            // loop likewise never replaces an earlier reason.
-            Interlocked.Exchange(ref _taskStoppingException, errorException);
+            // loop likewise never replaces an earlier reason. The exception goes with its reason.
+            if (Interlocked.CompareExchange(ref stopReason, (int)newStopReason, (int)StopReason.BeforeStop) == (int)StopReason.BeforeStop)
+                Interlocked.Exchange(ref _taskStoppingException, errorException);
         }
 
         public enum StopReason

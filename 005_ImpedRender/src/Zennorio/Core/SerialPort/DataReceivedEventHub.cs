@@ -284,8 +284,12 @@ namespace Zennorio.Core.SerialPort
                 throw new ArgumentNullException("eventHandler");
             }
             // A type subscribed for the first time gets its relay wired to all current sources
-            // inside AddOrGetHub before the handler is added.
-            AddOrGetHub<TData>().DataReceived += eventHandler;
+            // inside AddOrGetHub before the handler is added. The lock keeps Add and Remove from
+            // changing the relays and the source list meanwhile.
+            lock (syncLock)
+            {
+                AddOrGetHub<TData>().DataReceived += eventHandler;
+            }
         }
 
         /// <summary>
@@ -304,7 +308,10 @@ namespace Zennorio.Core.SerialPort
             }
             // Also goes through AddOrGetHub, so unsubscribing a type with no relay yet creates one
             // and wires it to the current sources.
-            AddOrGetHub<TData>().DataReceived -= eventHandler;
+            lock (syncLock)
+            {
+                AddOrGetHub<TData>().DataReceived -= eventHandler;
+            }
         }
 
         /// <summary>

@@ -144,6 +144,10 @@ namespace Zennorio.Core.SerialPort
                 // failure. It also leaves Status at Closed, which BeginOpen requires before
                 // another start.
                 this.LastError = "Unexpected error!\n\n" + ex.ToString();
+                // The ports opened so far are closed and forgotten, so none stays open and the
+                // next BeginOpen searches again; each closing listener still balances the counter.
+                BeginCloseListenersExcept(portToKeep: null);
+                listeners.Clear();
                 Status = SerialPortStatus.SerialError;
                 Status = SerialPortStatus.Closing;
                 Status = SerialPortStatus.Closed;
@@ -181,10 +185,11 @@ namespace Zennorio.Core.SerialPort
                     if (listeners.Find(newPortName) == null)
                     {
                         // Found a new port!
-                        var newListener = CreateNewListener(newPortName);
                         // One parser per port, so OnDataReceived can tell ports apart by parser
-                        // reference.
+                        // reference. It is made before the listener, so a failing factory leaves
+                        // no counted listener that would never close.
                         var parser = this.parserFactory();
+                        var newListener = CreateNewListener(newPortName);
                         // Attached before the port is opened, so measurements parsed right after
                         // opening are forwarded.
                         parser.CaliperDataReceived += OnCaliperDataReceived;
@@ -314,8 +319,9 @@ namespace Zennorio.Core.SerialPort
                 var fixedListener = listeners.Find(sender as ISerialPortTextParser);
                 // Lookup is by parser reference, and data from a sender that is not one of these
                 // parsers is ignored. Parsed data on any port makes that port the main one, even
-                // if another port was already chosen because it merely opened.
-                if (fixedListener == null)
+                // if another port was already chosen because it merely opened; a port that is
+                // being closed no longer can.
+                if (fixedListener == null || fixedListener.Listener.CloseReason != CloseReason.None)
                 {
                     return;
                 }
@@ -398,6 +404,9 @@ namespace Zennorio.Core.SerialPort
                 // Set under the lock before the task starts, so a concurrent second BeginOpen sees
                 // a status other than Closed and throws.
                 Status = SerialPortStatus.Opening;
+                // A port kept by a close without disposal belongs to the last run; while it is
+                // set, the worker would only wait.
+                SerialPort = null;
                 this.parserFactory = parserFactory;
                 this.cts = new CancellationTokenSource();
                 // LongRunning because the worker blocks in waits for its whole lifetime.

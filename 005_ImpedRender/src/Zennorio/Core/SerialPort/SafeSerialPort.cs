@@ -111,11 +111,13 @@ namespace Zennorio.Core.SerialPort
                 try
                 {
                     // CanRead is false once the stream is closed, so a second dispose neither
-                    // closes nor re-registers again.
-                    if ((BaseStream?.CanRead ?? false))
+                    // closes nor re-registers again. The stream is held in a local, because
+                    // BaseStream throws once the port is closed.
+                    var stream = BaseStream;
+                    if ((stream?.CanRead ?? false))
                     {
-                        BaseStream.Close();
-                        GC.ReRegisterForFinalize((object)BaseStream);
+                        stream.Close();
+                        GC.ReRegisterForFinalize((object)stream);
                     }
                 }
                 catch { }

@@ -131,6 +131,13 @@ namespace Zennorio.Core.SerialPort
                         break;
                     case LineTerminator.Any:
                         FindConsecutiveLineTerminatorChars(out newLinePos, out newLineLength);
+                        // A run at the front is the rest of a terminator split across two reads,
+                        // so it ends no line.
+                        if (newLinePos == 0)
+                        {
+                            buffer.Remove(0, newLineLength);
+                            FindConsecutiveLineTerminatorChars(out newLinePos, out newLineLength);
+                        }
                         break;
                 }
 

@@ -79,6 +79,7 @@ namespace Zennorio.Core.SerialPort
         {
             this.baseDataReceived = null;
             this.DataReceived = null;
+            this.CaliperDataReceived = null;
         }
     }
 }

@@ -209,8 +209,8 @@ namespace ImpedRender.Library.Model.SensorLayoutShapes {
 				if(correction > 1.15 || correction < 0.85) {
 					throw new ArgumentException("Not an ellipse.");
 				}
-				// Only the ratio d1/d2 is tested here.
-				if(this.d1 / this.d2 > 2) {
+				// The longer diagonal may be at most twice the shorter, whichever is given first.
+				if(Math.Max(this.d1, this.d2) / Math.Min(this.d1, this.d2) > 2) {
 					throw new ArgumentException("Ellipse too slim.");
 				}
 

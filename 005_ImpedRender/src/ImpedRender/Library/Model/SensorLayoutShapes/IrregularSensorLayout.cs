@@ -107,16 +107,24 @@ namespace ImpedRender.Library.Model.SensorLayoutShapes {
 		public bool HasValidParameters { get; private set; }
 
 		/// <summary>
-		/// Only the first branch copies the array without recomputing, so outputs and
-		/// HasValidParameters keep their previous state. The zero branch leaves HasValidParameters
-		/// false, because a zero distance fails validation once anything recomputes.
+		/// The first branch copies the array and recomputes the outputs from it. The zero branch
+		/// leaves HasValidParameters false, because a zero distance fails validation once anything
+		/// recomputes.
 		/// </summary>
 		public void InitializeParameters(ISensorLayoutShape previousShape = null) {
 			if(previousShape is IrregularSensorLayout previous && this.SensorCount == previous.SensorCount) {
 				// shallow copy
 				Array.Copy(previous.irregular, this.irregular, previous.irregular.Length);
+				this.OnParametersChanged();
 			} else if(previousShape?.SensorCount == this.SensorCount && previousShape?.HasValidParameters == true) {
-				// seed Irregular from the previous shape
+				// seed Irregular from the previous shape. Its coordinates lie the penetration depth
+				// inside the sensors, toward its center at the origin, so they are moved back out
+				// first; the depth is applied again when this layout recomputes.
+				var pd = (float)previousShape.GetParameter(SensorLayoutParameterNames.PenetrationDepthInCM);
+				Descartes2D SensorAt(int sensor) {
+					var coordinate = previousShape.CoordinatesInCM[sensor - 1];
+					return coordinate * (1 + pd / coordinate.Length);
+				}
 				for(var i = 0; i < this.irregular.Length; i++) {
 					// GetIrregularDataSensors decrements its argument, so it works on a copy to
 					// keep the loop counter intact.
@@ -126,7 +134,7 @@ namespace ImpedRender.Library.Model.SensorLayoutShapes {
 						var (sensor1, sensor2) = sensors.Value;
 						// Sensor numbers are 1-based and coordinate lists are 0-based. Indices
 						// past the distances return null here, so PD and BT are skipped.
-						this.irregular[i] = (previousShape.CoordinatesInCM[sensor2 - 1] - previousShape.CoordinatesInCM[sensor1 - 1]).Length;
+						this.irregular[i] = (SensorAt(sensor2) - SensorAt(sensor1)).Length;
 					}
 				}
 
