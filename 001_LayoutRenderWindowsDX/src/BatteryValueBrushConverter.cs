@@ -14,7 +14,7 @@ namespace LayoutRender.WindowsDX
 	{
 		private static Brush Convert(BluetoothCaliperViewModel.StatusOption status, bool batteryHasLowCharge)
 		{
-			// Low charge wins over every status, including Undefined.
+			// Low charge wins over every status, including the one not set yet.
 			if (batteryHasLowCharge)
 			{
 				return Brushes.Red;
@@ -31,7 +31,7 @@ namespace LayoutRender.WindowsDX
 
 		public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
 		{
-			BluetoothCaliperViewModel.StatusOption? serialPortConnectionLevel = null;
+			BluetoothCaliperViewModel.StatusOption? caliperStatus = null;
 			bool? batteryHasLowCharge = null;
 
 			if (values != null)
@@ -41,15 +41,15 @@ namespace LayoutRender.WindowsDX
 					object value = values[i];
 
 					// If several values share a type, the last one wins.
-					if (value is BluetoothCaliperViewModel.StatusOption v1)
+					if (value is BluetoothCaliperViewModel.StatusOption status)
 					{
-						serialPortConnectionLevel = v1;
+						caliperStatus = status;
 						continue;
 					}
 
-					if (value is bool v2)
+					if (value is bool lowCharge)
 					{
-						batteryHasLowCharge = v2;
+						batteryHasLowCharge = lowCharge;
 						continue;
 					}
 				}
@@ -57,9 +57,9 @@ namespace LayoutRender.WindowsDX
 
 			// Both inputs are required; otherwise null is returned and the binding falls back to
 			// its default.
-			if (serialPortConnectionLevel.HasValue && batteryHasLowCharge.HasValue)
+			if (caliperStatus.HasValue && batteryHasLowCharge.HasValue)
 			{
-				return Convert(serialPortConnectionLevel.Value, batteryHasLowCharge.Value);
+				return Convert(caliperStatus.Value, batteryHasLowCharge.Value);
 			}
 
 			return null;

@@ -66,9 +66,9 @@ namespace LayoutRender.WindowsDX
 					// the heights add up to 1.
 					double percentage = column.SampleCount == 0
 						? 0
-						: (double) column.SampleCount / (double) samples.Length;
+						: (double) column.SampleCount / samples.Length;
 
-					series.Items.Add(new RectangleBarItem((double) column.IntervalStart, 0d, (double) column.IntervalEnd, percentage));
+					series.Items.Add(new RectangleBarItem(column.IntervalStart, 0d, column.IntervalEnd, percentage));
 				}
 
 				plot.Series.Add(series);

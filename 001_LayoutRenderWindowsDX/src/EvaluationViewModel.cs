@@ -59,7 +59,7 @@ namespace LayoutRender.WindowsDX
                     {
                         // This runs on success, exception and stop alike, so the layer always gets
                         // an array. It is empty when EvaluateAsync threw.
-                        this.mainVM.ProjectViewModel.CurrentLayer.EvaluationComponent.ProcessResults = processResults?.ToArray() ?? new Zennorio.Core.BackgroundProcess.StartEndInfo[0];
+                        this.mainVM.ProjectViewModel.CurrentLayer.EvaluationComponent.ProcessResults = processResults ?? new Zennorio.Core.BackgroundProcess.StartEndInfo[0];
 
                         this.uiHandler.BeginInvoke(() =>
                         {
@@ -79,7 +79,7 @@ namespace LayoutRender.WindowsDX
         }
 
         /// <param name="initialRun">In some edge cases we need to recalculate the entire evaluation from scratch with modified parameters.</param>
-        /// <returns>If successfull, the StartEndInfo objects for all measureJob.exe runs.</returns>
+        /// <returns>If successfull, the StartEndInfo objects for all distmesh and iter runs.</returns>
         async private Task<Zennorio.Core.BackgroundProcess.StartEndInfo[]> EvaluateAsync(bool initialRun)
         {
             var processResults = new List<Zennorio.Core.BackgroundProcess.StartEndInfo>();
@@ -99,15 +99,15 @@ namespace LayoutRender.WindowsDX
             // time and 8.0 the second. If the data file is missing or empty, the seed is 0 on both
             // runs.
             var initialResistivity = this.DetermineRawInitialResistivity() * (initialRun ? 5f : 4f);
-            var r = await this.ResetGeometryAsync(initialResistivity);
-            processResults.Add(r);
+            var triangulationResult = await this.ResetGeometryAsync(initialResistivity);
+            processResults.Add(triangulationResult);
 
             // ResetGeometryAsync only writes files and imports data when triangulation succeeds.
             // On failure, nothing has been written, and this exception ends the evaluation before
             // iteration.
-            if (!r.End.Success)
+            if (!triangulationResult.End.Success)
             {
-                throw new Exception(FormattableString.Invariant($"Triangulation failed!{Environment.NewLine}Distmesh exit code: {r.End.ExitCode}{Environment.NewLine}Message: {r.End.StandardOutput}"));
+                throw new Exception(FormattableString.Invariant($"Triangulation failed!{Environment.NewLine}Distmesh exit code: {triangulationResult.End.ExitCode}{Environment.NewLine}Message: {triangulationResult.End.StandardOutput}"));
             }
 
             // IsIterating becomes true only now, so Stop is enabled during the iteration but not
@@ -186,7 +186,7 @@ namespace LayoutRender.WindowsDX
             {
                 // Every triangle gets the same starting resistivity, with one value per mesh
                 // element.
-                Single[] initialResistivityArray = new Single[result.Length];
+                float[] initialResistivityArray = new float[result.Length];
                 for (int i = 0; i < initialResistivityArray.Length; i++)
                 {
                     initialResistivityArray[i] = initialResistivity;
@@ -278,7 +278,7 @@ namespace LayoutRender.WindowsDX
 
         private void InitializeTriangulation(Zennorio.Core.IUIThreadHandler uiHandler, MainViewModel mainViewModel)
         {
-            var p = new ImpedRender.Library.BackgroundProcessProgress(newCurrentStageProgress =>
+            var progress = new ImpedRender.Library.BackgroundProcessProgress(newCurrentStageProgress =>
             {
                 // During triangulation, the total bar stays at slot 0 and only the stage bar
                 // moves.
@@ -286,7 +286,7 @@ namespace LayoutRender.WindowsDX
                 this.CurrentStageProgress = newCurrentStageProgress;
             });
 
-            this.TriangulationVM = new TriangulationViewModel(uiHandler, mainViewModel, p);
+            this.TriangulationVM = new TriangulationViewModel(uiHandler, mainViewModel, progress);
 
             this.TriangulationResolutions = new ReadOnlyCollection<DistMeshParameter>(DistMeshParameter.CreateDefaultParameters());
             // Index 1 is the "medium resolution" preset, which is the default.
@@ -302,7 +302,7 @@ namespace LayoutRender.WindowsDX
         /// </summary>
         private float DetermineRawInitialResistivity()
         {
-            var mdatPath = System.IO.Path.Combine(OutputViewModel.OutputDirectoryPath, "measurement_data.dat");
+            var mdatPath = System.IO.Path.Combine(OutputViewModel.OutputDirectoryPath, ImpedRender.Library.FileFormats.FileNames.MeasurementData);
             if (File.Exists(mdatPath))
             {
                 var rawValues = File.ReadAllLines(mdatPath)

@@ -151,9 +151,9 @@ namespace LayoutRender.WindowsDX
             }
         }
         #endregion
-        private static void UpdateResistances(float InitialColorIndicator)
+        private static void UpdateResistances(float initialResistivity)
         {
-            var datPath = Path.Combine(OutputViewModel.OutputDirectoryPath, "resistances.dat");
+            var datPath = Path.Combine(OutputViewModel.OutputDirectoryPath, FileNames.Resistances);
             var resistsPath = Path.Combine(OutputViewModel.OutputDirectoryPath, IterProcess.OutputBinName);
             if(!File.Exists(resistsPath) || !File.Exists(datPath))
             {
@@ -161,17 +161,17 @@ namespace LayoutRender.WindowsDX
             }
 
             float[] originals = DatReader.ParseResistances(OutputViewModel.OutputDirectoryPath);
-            float[] nexts = BinReader.ReadResistances(File.OpenRead(resistsPath));            
+            float[] shifts = BinReader.ReadResistances(File.OpenRead(resistsPath));            
 
             // This rejects a null or empty solver vector and any length mismatch. Missing arrays
             // count as length 0, so two nulls compare equal and are caught only by the explicit
-            // null check on nexts.
-            if ((nexts?.Length ?? 0) != (originals?.Length ?? 0) || nexts == null || nexts.Length == 0)
+            // null check on shifts.
+            if ((shifts?.Length ?? 0) != (originals?.Length ?? 0) || shifts == null || shifts.Length == 0)
             {
                 throw new FormatException("The number of resistances and updated values do not match, or at least one of them is zero!");
             }
             
-            float max = InitialColorIndicator * 10;
+            float max = initialResistivity * 10;
 
             for (int i = 0; i < originals.Length; i++)
             {              
@@ -179,7 +179,7 @@ namespace LayoutRender.WindowsDX
                 // solver's shift, so a shift of 0 keeps the value and a shift of ln 2 doubles the
                 // conductance. For example, a resistance of 4 with shift 0.693 gives 0.25 * 2 =
                 // 0.5, which becomes 2 after the flip back.
-                originals[i] = (1 / originals[i]) * (float)Math.Exp(nexts[i]);
+                originals[i] = (1 / originals[i]) * (float)Math.Exp(shifts[i]);
                 // Conductance is kept within [0.000001, 5] before inverting, so the resulting
                 // resistance stays between 0.2 and 1,000,000 and the flip back never divides by
                 // zero.

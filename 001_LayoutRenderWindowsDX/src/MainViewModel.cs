@@ -337,15 +337,15 @@ namespace LayoutRender.WindowsDX
                     int numSensors = selectedLayerShape.SensorCount;
 
                     // warn the user if it looks like there might be a problem
-                    if (numSensors < 16)
+                    if (numSensors < PrivoToLayerComponent.MinSensorCount)
                     {
-                        MessageBox.Show(Application.Current.MainWindow, $"The number of sensors in the selected layer ({numSensors}) is less than the minimum required ({16}) for PrivoTo.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        MessageBox.Show(Application.Current.MainWindow, $"The number of sensors in the selected layer ({numSensors}) is less than the minimum required ({PrivoToLayerComponent.MinSensorCount}) for PrivoTo.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         if (layers.Count > 1) continue;
                         return;
                     }
-                    else if (numSensors > 32)
+                    else if (numSensors > PrivoToLayerComponent.MaxSensorCount)
                     {
-                        MessageBox.Show(Application.Current.MainWindow, $"The number of sensors in the selected layer ({numSensors}) is greater than the maximum allowed ({32}) for PrivoTo.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        MessageBox.Show(Application.Current.MainWindow, $"The number of sensors in the selected layer ({numSensors}) is greater than the maximum allowed ({PrivoToLayerComponent.MaxSensorCount}) for PrivoTo.", "Warning", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         if (layers.Count > 1) continue;
                         return;
                     }
@@ -500,13 +500,13 @@ namespace LayoutRender.WindowsDX
             catch
             {
                 // loading error - close project
-                uiHandler.BeginInvoke((Action)(() =>
+                uiHandler.BeginInvoke(() =>
                 {
                     MessageBox.Show("The project could not be loaded!\n\nThis may be caused by a damaged file, or a project created by a newer version of the application.", "Project error", MessageBoxButton.OK, MessageBoxImage.Hand);
 
                     ProjectViewModel.MarkProjectAsUnchanged();
                     NewCommand.Execute(null);
-                }));
+                });
                 return;
             }
 
@@ -535,7 +535,7 @@ namespace LayoutRender.WindowsDX
 
             if (!ProjectViewModel.CurrentLayer.MeasurementComponent.HasMeasurementDataFiles)
             {
-                var result = MessageBox.Show($"The project does not have measurements, only a sensor layout. It is recommended that all projects have both, to avoid \"empty\" projects.\n\nWould you like to save it despite that?", "Empty project.", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+                var result = MessageBox.Show("The project does not have measurements, only a sensor layout. It is recommended that all projects have both, to avoid \"empty\" projects.\n\nWould you like to save it despite that?", "Empty project.", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
                 if (result == MessageBoxResult.No) return;
             }
 
@@ -593,7 +593,7 @@ namespace LayoutRender.WindowsDX
                 selectedTabIndex = newValue;
                 RaisePropertyChanged(nameof(SelectedTabIndex));
 
-                // Tabs 0 and 1 show the overview; every later tab shows the point-wise view.
+                // Tabs 0 and 1 show only the sensors; every later tab shows the full 2D view.
                 OnViewChanged(newValue < 2 ? RenderViewOptions.SensorsOnly : RenderViewOptions.Full2D);
 
                 // Leaving tab 0 always stops the caliper, even if the switch is reverted below.
@@ -607,7 +607,7 @@ namespace LayoutRender.WindowsDX
                         // The revert is posted, not done inline, so it runs after the current
                         // selection change has settled. The suppress flag stops the revert from
                         // starting a revert of its own.
-                        uiHandler.BeginInvoke((Action)(() =>
+                        uiHandler.BeginInvoke(() =>
                         {
                             // show error message
                             MessageBox.Show("The sensor layout has invalid parameters. Please fix them before continuing.",
@@ -618,7 +618,7 @@ namespace LayoutRender.WindowsDX
                             {
                                 OnSelectedTabIndexChanged(oldValue, true);
                             }
-                        }));
+                        });
 
                         return;
                     }
@@ -630,10 +630,10 @@ namespace LayoutRender.WindowsDX
                 {
                     if (!suppressFurtherChange)
                     {
-                        uiHandler.BeginInvoke((Action)(() =>
+                        uiHandler.BeginInvoke(() =>
                         {
                             OnSelectedTabIndexChanged(oldValue, true);
-                        }));
+                        });
                     }
 
                     return;

@@ -398,8 +398,7 @@ namespace LayoutRender.WindowsDX
 		{
 			try
 			{
-				string processModules = PrintProcessModules();
-				AddTextFile("modules.csv", processModules);
+				AddTextFile("modules.csv", PrintProcessModules());
 			}
 			catch
 			{
