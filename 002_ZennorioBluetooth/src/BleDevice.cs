@@ -66,7 +66,7 @@ namespace Zennorio.Bluetooth {
 		private void ReleaseLEDevice() {
 			BtApiSemaphore.Execute(() => {
 				// Nullify immediately to prevent other thread from accessing disposed object.
-				var leDevice = BtUtils.Set(ref _leDevice, (BluetoothLEDevice)null);
+				var leDevice = BtUtils.Set(ref _leDevice, null);
 				if (leDevice != null) {
 					leDevice.ConnectionStatusChanged -= LEDevice_ConnectionStatusChanged;
 					leDevice.NameChanged -= LEDevice_NameChanged;
@@ -161,7 +161,7 @@ namespace Zennorio.Bluetooth {
 		private void HandleServicesResult(string exceptionMessage, GattDeviceServicesResult result) {
 			// A null result is treated as a failure and reported with an empty status.
 			if (result?.Status != GattCommunicationStatus.Success) {
-				if (result != null && result.Status == GattCommunicationStatus.ProtocolError && result != null) {
+				if (result != null && result.Status == GattCommunicationStatus.ProtocolError) {
 					if (result.ProtocolError.HasValue) {
 						throw new BluetoothException($"{exceptionMessage} (Status: {result.Status}; ProtocolError: {ProtocolErrorParser.ParseProtocolError(result.ProtocolError)})");
 					}

@@ -122,8 +122,7 @@ namespace Zennorio.Bluetooth
                 // ProtocolError and a code is present; every other failure, including a null
                 // result, falls through to the generic message.
                 if (result != null
-                    && result.Status == GattCommunicationStatus.ProtocolError
-                    && result != null)
+                    && result.Status == GattCommunicationStatus.ProtocolError)
                 {
                     if (result.ProtocolError.HasValue)
                     {

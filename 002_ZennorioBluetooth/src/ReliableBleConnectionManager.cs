@@ -52,8 +52,7 @@ namespace Zennorio.Bluetooth
         {
             // The exchange makes Dispose idempotent and thread-safe: only the first caller gets 0
             // back and does the cleanup.
-            int oldVal = Interlocked.Exchange(ref _isDisposed, 1);
-            bool isAlreadyDisposed = (oldVal != 0);
+            bool isAlreadyDisposed = Interlocked.Exchange(ref _isDisposed, 1) != 0;
 
             if (isAlreadyDisposed) { return; }
 
@@ -391,13 +390,13 @@ namespace Zennorio.Bluetooth
             // Only one connect attempt runs at a time: a second call while one is in flight sees a
             // count of 2 or more and returns, and the finally block undoes every increment,
             // including the one from the call that returned early.
-            int currentConectToDeviceCount = Interlocked.Increment(ref this.currentConectToDeviceCount);
+            int currentConnectToDeviceCount = Interlocked.Increment(ref this.currentConnectToDeviceCount);
 
             BleDevice device = null;
 
             try
             {
-                if (currentConectToDeviceCount >= 2)
+                if (currentConnectToDeviceCount >= 2)
                 {
                     return;
                 }
@@ -489,13 +488,13 @@ namespace Zennorio.Bluetooth
                 bool isDeviceDisposed = isDisposedEx && device!.IsDisposed;
 
                 if (isDeviceDisposed)
-                    RaiseErrorLog($"Failed to connect to device! (device disposed during connection)");
+                    RaiseErrorLog("Failed to connect to device! (device disposed during connection)");
                 else
                     RaiseErrorLog("Failed to connect to device!", ex);
             }
             finally
             {
-                Interlocked.Decrement(ref this.currentConectToDeviceCount);
+                Interlocked.Decrement(ref this.currentConnectToDeviceCount);
             }
 
             // Reached after any failed or abandoned attempt; a stopped manager stays stopped,
@@ -510,7 +509,7 @@ namespace Zennorio.Bluetooth
             catch (Exception ex) { RaiseErrorLog("Failed to begin searching for the device! (ConnectToDevice)", ex); TryStop(); }
         }
 
-        int currentConectToDeviceCount = 0;
+        int currentConnectToDeviceCount = 0;
 
         private void DisconnectFromDevice()
         {

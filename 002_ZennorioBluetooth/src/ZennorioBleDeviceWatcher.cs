@@ -27,7 +27,7 @@ namespace Zennorio.Bluetooth
         /// </summary>
         private readonly Dictionary<ulong, DeviceInfo> devices = new Dictionary<ulong, DeviceInfo>();
         private readonly BluetoothLEAdvertisementWatcher watcher = new BluetoothLEAdvertisementWatcher();
-        private readonly TaskCompletionSource<BluetoothError> tscStopped = new TaskCompletionSource<BluetoothError>();
+        private readonly TaskCompletionSource<BluetoothError> tcsStopped = new TaskCompletionSource<BluetoothError>();
         private readonly ThreadSafeTimer removedTimer;
 
         /// <summary>
@@ -123,9 +123,9 @@ namespace Zennorio.Bluetooth
             }
         }
 
-        internal Task StoppedTask => tscStopped.Task;
+        internal Task StoppedTask => tcsStopped.Task;
 
-        internal bool HasStopped => tscStopped.Task.IsCompleted;
+        internal bool HasStopped => tcsStopped.Task.IsCompleted;
 
         private void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
         {
@@ -248,7 +248,7 @@ namespace Zennorio.Bluetooth
                 if (IsDisposed)
                 {
                     // Disposal stopped the scan; the stop task still completes.
-                    tscStopped.TrySetResult(args.Error);
+                    tcsStopped.TrySetResult(args.Error);
                     return;
                 }
 
@@ -260,7 +260,7 @@ namespace Zennorio.Bluetooth
 
                 // Only the first Stopped event completes the task and reports the devices still
                 // added as removed; a repeat raises nothing.
-                bool wasSet = tscStopped.TrySetResult(args.Error);
+                bool wasSet = tcsStopped.TrySetResult(args.Error);
                 DeviceInfo[] devicesToBeRemoved = Array.Empty<DeviceInfo>();
                 if (wasSet)
                 {
