@@ -13,7 +13,7 @@ namespace Zennorio.Bluetooth.Reflection
 
 		bool CanWriteWithResponse { get; }
 
-		bool CahWriteWithoutResponse { get; }
+		bool CanWriteWithoutResponse { get; }
 
 		bool CanNotify { get; }
 

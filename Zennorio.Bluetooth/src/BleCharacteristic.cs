@@ -37,7 +37,7 @@ namespace Zennorio.Bluetooth
 
         public bool CanRead => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Read);
         public bool CanWriteWithResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write);
-        public bool CahWriteWithoutResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse);
+        public bool CanWriteWithoutResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse);
         public bool CanNotify => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify);
 
         private void ThrowIfDisposed()
