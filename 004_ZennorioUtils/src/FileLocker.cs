@@ -475,7 +475,7 @@ namespace Zennorio.Utils
                 // writer, whatever share they ask for. WriteThrough sends writes through the
                 // system cache to the device. FileStream takes Append only with write-only access,
                 // so Append opens or creates the file for reading and writing and starts at its end.
-                fs = new FileStream(fullPath, mode == FileMode.Append ? FileMode.OpenOrCreate : mode, FileAccess.ReadWrite, FileShare.Read, bufferSize: 4096, options: FileOptions.WriteThrough);
+                fs = new FileStream(fullPath, mode == FileMode.Append ? FileMode.OpenOrCreate : mode, DefaultFileAccess, DefaultFileShare, bufferSize: 4096, options: FileOptions.WriteThrough);
                 if (mode == FileMode.Append)
                     fs.Seek(0, SeekOrigin.End);
             }
@@ -495,9 +495,9 @@ namespace Zennorio.Utils
                 // unchanged.
                 PerformReadTest(fs);
             }
-            catch (Exception exception1)
+            catch (Exception readTestException)
             {
-                Exception exception2 = null;
+                Exception disposeException = null;
                 try
                 {
                     // The stream is closed before throwing so a failed lock attempt does not keep
@@ -506,11 +506,11 @@ namespace Zennorio.Utils
                 }
                 catch (Exception ex)
                 {
-                    exception2 = ex;
+                    disposeException = ex;
                 }
 
                 throw new UserFacingIOException(
-                    "Read test failed for successfully locked file!", exception1, exception2);
+                    "Read test failed for successfully locked file!", readTestException, disposeException);
             }
 
             return new FileLocker(fs, fullPath);

@@ -51,12 +51,12 @@ namespace Zennorio.Utils
 			ref SP_DEVINFO_DATA deviceInfoData,
 			DICS_FLAG scope,
 			int hwProfile,
-			DIREG parameterRegistryValueKind,
+			DIREG keyType,
 			int samDesired
 		);
 
 		[DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceRegistryPropertyW", CharSet = CharSet.Unicode, SetLastError = true)]
-		private static extern bool SetupDiGetDeviceRegistryProperty_set(
+		private static extern bool SetupDiGetDeviceRegistryProperty(
 			IntPtr deviceInfoSet,
 			ref SP_DEVINFO_DATA deviceInfoData,
 			SPDRP property,
@@ -67,7 +67,7 @@ namespace Zennorio.Utils
 		);
 
 		[DllImport("setupapi.dll", EntryPoint = "SetupDiGetDeviceRegistryPropertyW", CharSet = CharSet.Unicode, SetLastError = true)]
-		private static extern bool SetupDiGetDeviceRegistryProperty_get(
+		private static extern bool SetupDiGetDeviceRegistryPropertySize(
 			IntPtr deviceInfoSet,
 			ref SP_DEVINFO_DATA deviceInfoData,
 			SPDRP property,
@@ -84,10 +84,10 @@ namespace Zennorio.Utils
 		/// Returns false when the description is missing or is not a REG_SZ; lastBuffer may be
 		/// replaced by a larger array.
 		/// </summary>
-		private static bool QueryDeviceDescription(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, ref byte[] lastBuffer, out string friendlyName)
+		private static bool QueryDeviceDescription(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, ref byte[] lastBuffer, out string description)
 		{
-			friendlyName = "";
-			if (!SetupDiGetDeviceRegistryProperty_get(deviceInfoSet, ref deviceInfoData,
+			description = "";
+			if (!SetupDiGetDeviceRegistryPropertySize(deviceInfoSet, ref deviceInfoData,
 						SPDRP.SPDRP_DEVICEDESC, IntPtr.Zero, IntPtr.Zero, 0, out uint requiredSize))
 			{
 				if (Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
@@ -99,7 +99,7 @@ namespace Zennorio.Utils
 				lastBuffer = new byte[requiredSize];
 			// requiredSize is passed as the length rather than lastBuffer.Length, so a reused
 			// larger buffer never lets stale bytes from an earlier device be decoded.
-			if (!SetupDiGetDeviceRegistryProperty_set(deviceInfoSet, ref deviceInfoData,
+			if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData,
 					SPDRP.SPDRP_DEVICEDESC, out uint propertyRegDataType, lastBuffer, requiredSize, out requiredSize)
 				|| propertyRegDataType != REG_SZ)
 			{
@@ -107,7 +107,7 @@ namespace Zennorio.Utils
 			}
 			// The byte count includes the UTF-16 terminator, so the trailing null chars are
 			// stripped before whitespace is trimmed.
-			friendlyName = Encoding.Unicode.GetString(lastBuffer, 0, (int)requiredSize)
+			description = Encoding.Unicode.GetString(lastBuffer, 0, (int)requiredSize)
 				.TrimEnd(NullChar)
 				.Trim();
 			return true;
@@ -120,7 +120,7 @@ namespace Zennorio.Utils
 		private static bool QueryDeviceHardwareId(IntPtr deviceInfoSet, ref SP_DEVINFO_DATA deviceInfoData, ref byte[] lastBuffer, out string[] hardwareIDs)
 		{
 			hardwareIDs = Array.Empty<string>();
-			if (!SetupDiGetDeviceRegistryProperty_get(deviceInfoSet, ref deviceInfoData,
+			if (!SetupDiGetDeviceRegistryPropertySize(deviceInfoSet, ref deviceInfoData,
 						SPDRP.SPDRP_HARDWAREID, IntPtr.Zero, IntPtr.Zero, 0, out uint requiredSize))
 			{
 				if (Marshal.GetLastWin32Error() != ERROR_INSUFFICIENT_BUFFER)
@@ -128,7 +128,7 @@ namespace Zennorio.Utils
 			}
 			if ((lastBuffer?.Length ?? 0) < requiredSize)
 				lastBuffer = new byte[requiredSize];
-			if (!SetupDiGetDeviceRegistryProperty_set(deviceInfoSet, ref deviceInfoData,
+			if (!SetupDiGetDeviceRegistryProperty(deviceInfoSet, ref deviceInfoData,
 					SPDRP.SPDRP_HARDWAREID, out uint propertyRegDataType, lastBuffer, requiredSize, out requiredSize)
 				|| propertyRegDataType != REG_MULTI_SZ)
 			{
@@ -179,12 +179,12 @@ namespace Zennorio.Utils
 						// out.
 						if (string.IsNullOrEmpty(portName))
 							continue;
-						if (QueryDeviceDescription(info, ref devInfo, ref lastBuffer, out var friendlyName))
+						if (QueryDeviceDescription(info, ref devInfo, ref lastBuffer, out var description))
 						{
 							QueryDeviceHardwareId(info, ref devInfo, ref lastBuffer, out var hardwareId);
 							// A port is listed only when its description reads; hardware IDs are
 							// optional and may be empty.
-							validPorts.Add(new SerialPortInfo(portName, friendlyName, null, hardwareId: hardwareId));
+							validPorts.Add(new SerialPortInfo(portName, description, null, hardwareId: hardwareId));
 						}
 					}
 				}

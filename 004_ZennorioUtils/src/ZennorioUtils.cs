@@ -35,8 +35,8 @@ namespace Zennorio.Utils
 
 		public static string GetOSFriendlyVersion()
 		{
-			// ret is null when ProductName is missing; the Replace below would then throw, which
-			// TryGetOSFriendlyVersion turns into an empty string.
+			// ret is null when ProductName is missing; on a Windows 11 build the Replace below would
+			// then throw, which TryGetOSFriendlyVersion turns into an empty string.
 			if (TryGetValueFromHKLM<string>(
 						@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", @"ProductName", out var ret) &&
 						!ret.StartsWith("Microsoft", StringComparison.OrdinalIgnoreCase))
@@ -86,26 +86,26 @@ namespace Zennorio.Utils
 
 		public static string GetSystemUUID()
 		{
-			var strCPUId = new List<string>();
+			var uuids = new List<string>();
 			// BIOS Identifier 
-			using (var moBaseBoard = new ManagementObjectSearcher(
+			using (var searcher = new ManagementObjectSearcher(
 				"SELECT UUID FROM Win32_ComputerSystemProduct"))
-			using (var moc = moBaseBoard.Get())
+			using (var moc = searcher.Get())
 			{
 				foreach (var mo in moc)
 				{
 					using (mo)
 					{
 						if (mo["UUID"] is string uuid)
-							strCPUId.Add(uuid);
+							uuids.Add(uuid);
 					}
 				}
 			}
 
 			// Several products would be joined with commas; sorting keeps that string the same
 			// across calls.
-			strCPUId.Sort();
-			return (strCPUId != null && strCPUId.Count > 0 ? string.Join(",", strCPUId.ToArray()) : null)?.Trim();
+			uuids.Sort();
+			return (uuids != null && uuids.Count > 0 ? string.Join(",", uuids.ToArray()) : null)?.Trim();
 		}
 
 		public static Exception FindFirstException<TException>(Exception exception)
