@@ -49,8 +49,8 @@ namespace ImpedRender.Library
             this.platform = gamePlatform ?? throw new ArgumentNullException(nameof(gamePlatform));
             this.ViewPortPadding = padding;
             this.ColorBarOnlyWidth = colorBarWidth;
-            // This sets the smallest allowed value directly, without the setter. The layout
-            // therefore starts with no pending change.
+            // The smallest allowed value, set through the setter, which marks a change; the first
+            // Update reports a change in any case.
             this.ColorSchemeViewRight = padding + colorBarWidth;
         }
 

@@ -342,7 +342,7 @@ namespace ImpedRender.Library.FileFormats
             if (descartesResult == null || descartesResult.Length == 0)
                 return null;
 
-            var normDescartesResult2 = ParseTriangles<NormDescartes2D>(directoryPath, normDescartesResult);
+            var normDescartesTriangleResult = ParseTriangles<NormDescartes2D>(directoryPath, normDescartesResult);
 
             var descartesSensors = PointList.SelectPoints(descartesPointArray, trianglePoints.electrodes);
             var normDescartesSensors = PointList.SelectPoints(normDescartesResult, trianglePoints.electrodes);
@@ -365,9 +365,9 @@ namespace ImpedRender.Library.FileFormats
                                                           descartesResult[i].Item3,
                                                           resistances[i]);
 
-                normDescartesArray[i] = new NormDescartesTriangle(normDescartesResult2[i].Item1,
-                                                                  normDescartesResult2[i].Item2,
-                                                                  normDescartesResult2[i].Item3,
+                normDescartesArray[i] = new NormDescartesTriangle(normDescartesTriangleResult[i].Item1,
+                                                                  normDescartesTriangleResult[i].Item2,
+                                                                  normDescartesTriangleResult[i].Item3,
                                                                   resistances[i]);
             }
             

@@ -69,8 +69,8 @@ namespace ImpedRender.Library.FileFormats
                 foreach (var p in points)
                 {
                     WriteSeparatedByWhitespaces(writer,
-                        ((float)p.X).ToString("R", CultureInfo.InvariantCulture).PadLeft(15, ' '),
-                        ((float)p.Y).ToString("R", CultureInfo.InvariantCulture).PadLeft(15, ' ')
+                        p.X.ToString("R", CultureInfo.InvariantCulture).PadLeft(15, ' '),
+                        p.Y.ToString("R", CultureInfo.InvariantCulture).PadLeft(15, ' ')
                     );
                     writer.WriteLine();
                 }
@@ -83,7 +83,7 @@ namespace ImpedRender.Library.FileFormats
             {
                 foreach (var p in resistances)
                 {
-                    writer.WriteLine(((float)p).ToString("R", CultureInfo.InvariantCulture));
+                    writer.WriteLine(p.ToString("R", CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -94,8 +94,7 @@ namespace ImpedRender.Library.FileFormats
             float[] colorIndicatorsBeforeEdgeDivision,
             Descartes2D[] sensorPositionsInM)
         {
-            // Formats a 1-based number right-aligned in 5 characters, for example 42 becomes "
-            // 42".
+            // Formats a 1-based number right-aligned in 5 characters, for example 42 becomes "   42".
             string GetHaromszIndex(int index)
             {
                 return index.ToString(CultureInfo.InvariantCulture).PadLeft(5, ' ');
@@ -136,8 +135,8 @@ namespace ImpedRender.Library.FileFormats
                 points.Add(triangle.Point3, Rendering.Coord.Comparer.Descartes2D.Exact);
             }
 
-            WritePointsTo(Path.Combine(directoryPath, "points.dat"), points.ToArray());
-            using (var writer = new StreamWriter(Path.Combine(directoryPath, "electrodes.dat"), false, Encoding.ASCII))
+            WritePointsTo(Path.Combine(directoryPath, FileNames.Points), points.ToArray());
+            using (var writer = new StreamWriter(Path.Combine(directoryPath, FileNames.Electrodes), false, Encoding.ASCII))
             {
                 foreach (var electrodePointInM in sensorPositionsInM)
                 {
@@ -157,9 +156,9 @@ namespace ImpedRender.Library.FileFormats
                 }
             }
 
-            WriteResistancesTo(Path.Combine(directoryPath, "resistances.dat"), colorIndicatorsBeforeEdgeDivision);
+            WriteResistancesTo(Path.Combine(directoryPath, FileNames.Resistances), colorIndicatorsBeforeEdgeDivision);
 
-            using (var writer = new StreamWriter(Path.Combine(directoryPath, "triangles.dat"), false, Encoding.ASCII))
+            using (var writer = new StreamWriter(Path.Combine(directoryPath, FileNames.Triangles), false, Encoding.ASCII))
             {
                 // Triangle numbers start at 1, for example triangles[0] is written with number 1.
                 var triangleIndexShift = 1;
@@ -179,18 +178,18 @@ namespace ImpedRender.Library.FileFormats
 
             // The file is copied unchanged, so the "after edge division" file has the same content
             // as triangles.dat. An existing copy is overwritten.
-            File.Copy(Path.Combine(directoryPath, "triangles.dat"), Path.Combine(directoryPath, "triangles_after_edge_division.dat"), true);
+            File.Copy(Path.Combine(directoryPath, FileNames.Triangles), Path.Combine(directoryPath, FileNames.TrianglesAfterEdgeDivision), true);
 
-            var B = GetSmoothingMatrix(triangles.ToArray());
-            WriteMatrix(Path.Combine(directoryPath, "smoothing_matrix.dat"), B);
+            var B = GetSmoothingMatrix(triangles);
+            WriteMatrix(Path.Combine(directoryPath, FileNames.SmoothingMatrix), B);
         }
 
         /// <summary>
         /// Builds B = D⁻¹(A − 3I) − I. A[i,j] is the number of corners triangles i and j share, and
-        /// the diagonal is 3. D[i,i] counts 2 for each triangle that shares exactly 2 corners with
-        /// i, including i itself, and 1 for each that shares exactly 1. For example, a triangle
-        /// with one edge neighbour and no corner neighbours gives sum = 2·2 = 4, because both
-        /// itself and the neighbour count. It costs O(n²) comparisons.
+        /// the diagonal is 3. D[i,i] counts 2 for each other triangle that shares exactly 2 corners
+        /// with i, and 1 for each that shares exactly 1; i itself shares 3 and adds nothing. For
+        /// example, a triangle with one edge neighbour and no corner neighbours gives sum = 2.
+        /// It costs O(n²) comparisons.
         /// </summary>
         private static Matrix<double> GetSmoothingMatrix(Triangle2D<Descartes2D>[] triangles)
         {
@@ -218,10 +217,10 @@ namespace ImpedRender.Library.FileFormats
                 dInverse[i, i] = sum == 0 ? 0 : 1 / sum;
             }
 
-            var i2 = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.CreateIdentity(triangles.Length);
+            var identity = MathNet.Numerics.LinearAlgebra.Double.DenseMatrix.CreateIdentity(triangles.Length);
 
             // Subtracting 3I removes the self-sharing count from A before it is scaled.
-            return dInverse * (a - 3 * i2) - i2;
+            return dInverse * (a - 3 * identity) - identity;
         }
 
         /// <summary>
