@@ -72,7 +72,7 @@ namespace ImpedRender.Library.Model
                 if (IsSupported)
                 {
                     BluetoothSettings.DebugLog += (msg, ex, file, member, line) => FLog.Debug($"[BLE] {msg}", ex, file, member, line);
-                    BluetoothSettings.UnhandledException += (ex, file, member, line) => FLog.Error($"[BLE] Unhandled exception!", ex, file, member, line);
+                    BluetoothSettings.UnhandledException += (ex, file, member, line) => FLog.Error("[BLE] Unhandled exception!", ex, file, member, line);
                 }
             }
             catch (Exception ex)

@@ -117,13 +117,13 @@ namespace ImpedRender.Library.Model
         {
             ThrowIfNotReady();
 
-            double num;
+            double value;
             // The index only advances when nothing was removed, so the element shifted into slot i
             // is still checked.
             for(int i = 0; i < list.Count;)
             {
-                num = list[i].Key;
-                if(num < lowerWhisker || num > upperWhisker)  // isOutlier
+                value = list[i].Key;
+                if(value < lowerWhisker || value > upperWhisker)  // isOutlier
                     list.RemoveAt(i);
                 else
                     i++;

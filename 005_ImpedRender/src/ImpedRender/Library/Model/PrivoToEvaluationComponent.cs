@@ -11,7 +11,7 @@ namespace ImpedRender.Library.Model {
 
 		private StartEndInfo[] _processResults;
 
-		public PrivoToEvaluationComponent(string componentName = "privoToEvaluation") : base (ComponentType, componentName) {}
+		public PrivoToEvaluationComponent(string componentName = ComponentType) : base (ComponentType, componentName) {}
 
 		protected override bool IsRequiredComponent => false;
 

@@ -14,7 +14,7 @@ namespace ImpedRender.Library.Model {
 		/// Private so that a layer is only created through CreateAndRegister, which also builds and
 		/// registers its four child components.
 		/// </summary>
-		private PrivoToLayerComponent(string componentName = "privoToLayer") : base(ComponentType, componentName) {}
+		private PrivoToLayerComponent(string componentName = ComponentType) : base(ComponentType, componentName) {}
 
 		public static PrivoToLayerComponent CreateAndRegister(ProjectArchive project) {
 			if (project == null) {

@@ -17,7 +17,7 @@ namespace ImpedRender.Library.Model {
 		private readonly List<LogEntry> unsavedEntries = new List<LogEntry>();
 		private int entriesBeingSaved;
 
-		private PrivoToReadingLogsComponent(string componentName = "privoToReadingLogs") : base(ComponentType, componentName) {}
+		private PrivoToReadingLogsComponent(string componentName = ComponentType) : base(ComponentType, componentName) {}
 
 		public static PrivoToReadingLogsComponent CreateAndRegister(ProjectArchive project) {
 			if (project == null) {

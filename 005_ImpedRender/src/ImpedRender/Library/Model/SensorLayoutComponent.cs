@@ -119,12 +119,11 @@ namespace ImpedRender.Library.Model
             }
             var sensorCount = (int)json["sensorCount"];
             var shapeStr = (string)json["shape"];
-            // The key says centimetres while the variable name says metres. The values go to
-            // SetParameter unconverted, in whatever unit the shape uses.
-            var shapeParamsInMJson = ((JObject)json["shapeParametersInCM"]).Children().Cast<JProperty>().ToArray();
+            // The values go to SetParameter unconverted; like the key, they are in centimetres.
+            var shapeParamsInCMJson = ((JObject)json["shapeParametersInCM"]).Children().Cast<JProperty>().ToArray();
 
             var loadedShape = SensorLayoutShapeFactory.Create(shapeStr, sensorCount);
-            foreach (var shapeParamJson in shapeParamsInMJson)
+            foreach (var shapeParamJson in shapeParamsInCMJson)
             {
                 loadedShape.SetParameter(shapeParamJson.Name, (double)shapeParamJson.Value);
             }
@@ -143,11 +142,11 @@ namespace ImpedRender.Library.Model
             componentFormatVersion = FormatVersion;
             // GetParameter values are written unconverted, under the same key that OnLoading
             // reads.
-            var shapeParamsInMJson = Shape.ParameterNames.Select(parameterName => new JProperty(parameterName, Shape.GetParameter(parameterName))).ToArray();
+            var shapeParamsInCMJson = Shape.ParameterNames.Select(parameterName => new JProperty(parameterName, Shape.GetParameter(parameterName))).ToArray();
             json = new JObject(
                 new JProperty("sensorCount", Shape.SensorCount),
                 new JProperty("shape", SensorLayoutShapeFactory.GetShapeType(Shape)),
-                new JProperty("shapeParametersInCM", new JObject(shapeParamsInMJson))
+                new JProperty("shapeParametersInCM", new JObject(shapeParamsInCMJson))
             );
         }
 

@@ -127,13 +127,13 @@ namespace ImpedRender.Library.Model
             public void SetSerialPorts(SerialPortInfo[] ports, BluetoothSerialPortInfo[] bluetoothPorts)
             {
                 SerialPortInfo[] newValue;
-                bool hasCopied;
+                bool mustCopy;
                 try
                 {
                     newValue = SerialPortInfo.Merge(ports, bluetoothPorts);
                     // Merge may return the ports array itself. In that case the stored array is
                     // cloned, so later changes made by the caller do not reach the list.
-                    hasCopied = (newValue == ports);       // optimization
+                    mustCopy = (newValue == ports);       // optimization
                 }
                 catch (Exception ex)
                 {
@@ -141,10 +141,10 @@ namespace ImpedRender.Library.Model
                     newValue = ports;
                     // Merge may have returned or shared the caller's array before failing, so the
                     // fallback array is cloned too.
-                    hasCopied = true;     // just in case, may have completed evaluating before the exception occurred
+                    mustCopy = true;     // just in case, may have completed evaluating before the exception occurred
                 }
 
-                SetSerialPorts(newValue, hasCopied);
+                SetSerialPorts(newValue, mustCopy);
             }
 
             public void SetSerialPorts_FromQuickSearch()
@@ -356,8 +356,7 @@ namespace ImpedRender.Library.Model
 
                 // The tuple is taken out atomically, so a second concurrent Stop finds null and
                 // does not dispose the same search twice.
-                var search = (Tuple<IBleSearchResults, Func<string, bool>, Action>) 
-                    Interlocked.Exchange(ref bleSearchTuple, null);
+                var search = Interlocked.Exchange(ref bleSearchTuple, null);
 
                 search?.Item1?.StopSearch();
                 if (search == null) return;
@@ -368,8 +367,7 @@ namespace ImpedRender.Library.Model
             {
                 try
                 {
-                    Tuple<IBleSearchResults, Func<string, bool>, Action> tuple = (Tuple<IBleSearchResults, Func<string, bool>, Action>) 
-                        Interlocked.CompareExchange(ref bleSearchTuple, null, null);
+                    Tuple<IBleSearchResults, Func<string, bool>, Action> tuple = Interlocked.CompareExchange(ref bleSearchTuple, null, null);
 
                     // The search was stopped after this event was queued, so its results are
                     // discarded.
@@ -380,13 +378,12 @@ namespace ImpedRender.Library.Model
                     Action onBleUpdate = tuple.Item3;
 
                     IBleSearchResultItem[] bleDevices = search.GetSnapshot()
-                        .Where(ble => showDeviceName((ble?.LastNameSeen)))
+                        .Where(ble => showDeviceName(ble?.LastNameSeen))
                         .ToArray();
 
                     SetBleDevices(bleDevices);
 
-                    Action act = onBleUpdate;
-                    act();
+                    onBleUpdate();
                 }
                 catch (Exception ex)
                 {

@@ -151,7 +151,7 @@ namespace ImpedRender.Library.Model
             private readonly object syncLock = new object();
 
             private readonly WavPlayer[] sounds;
-            private readonly Task player;
+            private readonly Task playbackTask;
 
             private WavPlayer currentSound;
             private bool isCancelled;
@@ -161,12 +161,12 @@ namespace ImpedRender.Library.Model
                 if (soundsToPlay == null || soundsToPlay.Length == 0)
                 {
                     this.sounds = new WavPlayer[0];
-                    this.player = Task.FromResult<object>(null);
+                    this.playbackTask = Task.FromResult<object>(null);
                     return;
                 }
 
                 this.sounds = (WavPlayer[])soundsToPlay.Clone();
-                this.player = Task.Factory.StartNew(this.PlayAll);
+                this.playbackTask = Task.Factory.StartNew(this.PlayAll);
             }
 
             private void PlayAll()
@@ -263,7 +263,7 @@ namespace ImpedRender.Library.Model
             if (!wasPlaying)
             {
                 soundPlayer.PlaySync();
-                SetIsPlaying(false, out bool wasP);
+                SetIsPlaying(false, out _);
             }
         }
 

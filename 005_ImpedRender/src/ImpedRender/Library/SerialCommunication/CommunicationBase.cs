@@ -106,11 +106,11 @@ namespace ImpedRender.Library.SerialCommunication
 
                 response = RawSerialResponse.Empty;
 
-                string newLine;
+                string line;
                 SerialCommand.ResponseReadability end;
                 do
                 {
-                    if (!this.TryReadLine(out newLine, token))
+                    if (!this.TryReadLine(out line, token))
                     {
                         cancelled = true;
                         break;
@@ -119,7 +119,7 @@ namespace ImpedRender.Library.SerialCommunication
                     // This text in a line is taken as the device having restarted: the command is
                     // sent once more, and a second such line is returned as the response instead
                     // of retrying again.
-                    if (newLine.IndexOf("GeoPic-32", StringComparison.OrdinalIgnoreCase) != -1)
+                    if (line.IndexOf("GeoPic-32", StringComparison.OrdinalIgnoreCase) != -1)
                     {
                         if (repeatOnHardwareReboot)
                         {
@@ -127,7 +127,7 @@ namespace ImpedRender.Library.SerialCommunication
                         }
                         else
                         {
-                            response = RawSerialResponse.Parse(newLine);
+                            response = RawSerialResponse.Parse(line);
                         }
 
                         break;
@@ -136,7 +136,7 @@ namespace ImpedRender.Library.SerialCommunication
                     {
                         // The line break removed by ReadLine is put back so the parser sees the
                         // original line boundaries.
-                        response = response.AppendAndParse(newLine + NewLine);
+                        response = response.AppendAndParse(line + NewLine);
                         end = command.CheckResponse(response);
 
                         if (end == SerialCommand.ResponseReadability.WaitForMore) continue;

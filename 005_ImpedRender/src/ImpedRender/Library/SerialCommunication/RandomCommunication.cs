@@ -70,22 +70,22 @@ namespace ImpedRender.Library.SerialCommunication
             // WriteLine.
             switch (text.Substring(0, 2))
             {
-                case "!G": //GlobalSensorUpdateFrequency
-                case "!S": //SetPinValue
+                case "!G": //SetMNVoltageGain
+                case "!S": //SetABCurrentSensitivity
                 case "!R": //ReadADCRawValue
                 case "!H": //SetPinsOnHigh
-                case "!V": //SetPowerVoltageValue
+                case "!V": //SetMaxABVoltage
                 case "!I": //SetSensorCount
-                case "!D": //SetVoltageOnPinInMV
-                case "%A": //ActivateMeasurement
-                case "%B": //DeactivateMeasurement
-                case "%M": //Artorgraph server settings
-                case "%N": //Artorgraph server settings 
+                case "!D": //SetDividerEnabled
+                case "%A": //SetA
+                case "%B": //SetB
+                case "%M": //SetM
+                case "%N": //SetN
                     return (SerialResponseKind.Ok, 0);
-                case "?V": //GetPowerVoltage
-                case "?B": //GetTemperature
+                case "?V": //GetMaxABVoltage
+                case "?B": //GetBattery
                     return (SerialResponseKind.Numbers, 1);
-                case "?G": //GetForwardLowPassFilterCutoffFrequency
+                case "?G": //GetGainAndSensitivity
                     return (SerialResponseKind.Numbers, 2);
                 case "?M":
                     return (SerialResponseKind.Numbers, 14);

@@ -47,32 +47,32 @@ namespace ImpedRender.Library.Model.SensorLayoutShapes
         /// <summary>
         /// These keys must match the ones that GetParameter and SetParameter recognise.
         /// </summary>
-        public string[] ParameterNames => new string[] { "C", "PD", "BT" };
+        public string[] ParameterNames => new string[] { SensorLayoutParameterNames.CircumferenceInCM, SensorLayoutParameterNames.PenetrationDepthInCM, SensorLayoutParameterNames.BarkThicknessInCM };
 
         double ISensorLayoutShape.GetParameter(string parameterName)
         {
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "C")) return CircumferenceInCM;
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "PD")) return PenetrationDepthInCM;
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "BT")) return BarkThicknessInCM;
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.CircumferenceInCM)) return CircumferenceInCM;
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.PenetrationDepthInCM)) return PenetrationDepthInCM;
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.BarkThicknessInCM)) return BarkThicknessInCM;
 
             throw new KeyNotFoundException("Unknown sensor layout parameter: \"" + parameterName + "\".");
         }
 
         void ISensorLayoutShape.SetParameter(string parameterName, double value)
         {
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "C"))
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.CircumferenceInCM))
             {
                 this.CircumferenceInCM = value;
                 return;
             }
 
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "PD"))
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.PenetrationDepthInCM))
             {
                 this.PenetrationDepthInCM = value;
                 return;
             }
 
-            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, "BT"))
+            if (SensorLayoutParameterNames.Comparer.Equals(parameterName, SensorLayoutParameterNames.BarkThicknessInCM))
             {
                 this.BarkThicknessInCM = value;
                 return;

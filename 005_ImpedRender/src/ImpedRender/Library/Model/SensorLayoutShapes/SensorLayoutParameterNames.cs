@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace ImpedRender.Library.Model.SensorLayoutShapes {
 
-	/// <summary>Names of parameters stored in <see cref="SensorLayout"/>.</summary>
+	/// <summary>Names of parameters stored in <see cref="ISensorLayoutShape"/>.</summary>
 	public static class SensorLayoutParameterNames {
 
 		/// <summary>De facto standard for string comparisons of sensor layout parameter names.</summary>
