@@ -71,7 +71,7 @@ namespace ImpedRender.Library.ViewModel
             }
             private set
             {
-                if (!StatusOption.IsDefined(typeof(StatusOption), value))
+                if (!Enum.IsDefined(typeof(StatusOption), value))
                     throw new ArgumentException("Invalid value: " + value + "!");
                 lock (this.syncLock)
                 {
@@ -209,20 +209,20 @@ namespace ImpedRender.Library.ViewModel
 
         private static string[] FindSerialPortsForMultiPortSearch(SerialDeviceInfo lastAutoCaliperDevice)
         {
-            string[] findClassicSerialCaliperOnly;
+            string[] classicPortNames;
             // Bluetooth port enumeration with names can throw; in that case all serial ports are
             // listed, without the caliper-name filter.
-            try { findClassicSerialCaliperOnly = FindSerialPorts_New(); }
-            catch { findClassicSerialCaliperOnly = FindSerialPorts_Legacy(); }
+            try { classicPortNames = FindSerialPorts_New(); }
+            catch { classicPortNames = FindSerialPorts_Legacy(); }
             if (BleCaliperReader.IsSupported)
             {
-                var str = findClassicSerialCaliperOnly.Concat(new string[] { PortName_BleSearchForValidNames });
+                var portNames = classicPortNames.Concat(new string[] { PortName_BleSearchForValidNames });
                 // Re-adds the last automatically found BLE caliper by address, besides the name
                 // search.
-                if (lastAutoCaliperDevice?.IsBLE == true) str = str.Concat(new string[] { PortName_BleSearchForAddress(lastAutoCaliperDevice) });
-                return str.ToArray();
+                if (lastAutoCaliperDevice?.IsBLE == true) portNames = portNames.Concat(new string[] { PortName_BleSearchForAddress(lastAutoCaliperDevice) });
+                return portNames.ToArray();
             }
-            else return findClassicSerialCaliperOnly;
+            else return classicPortNames;
         }
 
         private static string[] FindSerialPorts_New()
@@ -266,12 +266,12 @@ namespace ImpedRender.Library.ViewModel
             lock (this.syncLock)
             {
                 if (this.Status != StatusOption.Stopped) throw new InvalidOperationException("Invalid status: " + this.Status + "!");
-                var shapeType = SensorLayoutShapeFactory.GetShapeType(typeof(EllipseSensorLayout));
-                var shapeTypeNo2 = SensorLayoutShapeFactory.GetShapeType(typeof(IrregularSensorLayout));
+                var ellipseShapeName = SensorLayoutShapeFactory.GetShapeType(typeof(EllipseSensorLayout));
+                var irregularShapeName = SensorLayoutShapeFactory.GetShapeType(typeof(IrregularSensorLayout));
                 if (!this.HasValidSensorLayout)
                 {
-                    MessageBox.Show(Application.Current.MainWindow, "Please select either " + shapeTypeNo2 + 
-                        " or " + shapeType + " sensor layout before using the Caliper.",
+                    MessageBox.Show(Application.Current.MainWindow, "Please select either " + irregularShapeName + 
+                        " or " + ellipseShapeName + " sensor layout before using the Caliper.",
                         "Invalid sensor layout", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
                 }
@@ -466,12 +466,12 @@ namespace ImpedRender.Library.ViewModel
                 {
                     this.layoutVM.SelectNextShapeParameter();
                 }
-                var text = this.layoutVM.SelectedShapeParameter.ParameterName;
+                var parameterName = this.layoutVM.SelectedShapeParameter.ParameterName;
                 // Parameters named C, PD and BT are not read from the caliper; reaching one ends
                 // the measuring run.
-                return !string.Equals(text, "C", StringComparison.Ordinal) &&
-                    !string.Equals(text, "PD", StringComparison.Ordinal) && 
-                    !string.Equals(text, "BT", StringComparison.Ordinal);
+                return !string.Equals(parameterName, SensorLayoutParameterNames.CircumferenceInCM, StringComparison.Ordinal) &&
+                    !string.Equals(parameterName, SensorLayoutParameterNames.PenetrationDepthInCM, StringComparison.Ordinal) && 
+                    !string.Equals(parameterName, SensorLayoutParameterNames.BarkThicknessInCM, StringComparison.Ordinal);
             }
         }
 
@@ -501,7 +501,7 @@ namespace ImpedRender.Library.ViewModel
                         ToSoundFileName("and"), ToSoundFileName(points.Value.Item1.ToString(CultureInfo.InvariantCulture)));
                 }
             }
-            else if (string.Equals(sensorLayoutParameterName, "D1", StringComparison.Ordinal) || string.Equals(sensorLayoutParameterName, "D2", StringComparison.Ordinal))
+            else if (string.Equals(sensorLayoutParameterName, SensorLayoutParameterNames.Diagonal1InCM, StringComparison.Ordinal) || string.Equals(sensorLayoutParameterName, SensorLayoutParameterNames.Diagonal2InCM, StringComparison.Ordinal))
             {
                 SoundQueue.BeginPlay(ToSoundFileName(sensorLayoutParameterName));
             }

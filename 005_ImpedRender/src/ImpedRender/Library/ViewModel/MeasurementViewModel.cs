@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Zennorio.Core;
+using ImpedRender.Library.FileFormats;
 using ImpedRender.Library.Model;
 using ImpedRender.Library.SerialCommunication;
 using Microsoft.Win32;
@@ -62,11 +63,11 @@ namespace ImpedRender.Library.ViewModel
 
             this.InitializeCommands(showOptionsWindowCommand);
 
-            this.measurementOrderFilePath = Path.Combine(outputDirectory, "measurement_program.dat");
+            this.measurementOrderFilePath = Path.Combine(outputDirectory, FileNames.MeasurementOrder);
 
-            this.measurementDataFilePath = Path.Combine(outputDirectory, "measurement_data.dat");
-            this.expandedMeasurementDataFilePath = Path.Combine(outputDirectory, "measurement_data_expanded.dat");
-            this.fullHardwareDataFilePath = Path.Combine(outputDirectory, "full_hardware_output.dat");
+            this.measurementDataFilePath = Path.Combine(outputDirectory, FileNames.MeasurementData);
+            this.expandedMeasurementDataFilePath = Path.Combine(outputDirectory, FileNames.ExpandedMeasurementData);
+            this.fullHardwareDataFilePath = Path.Combine(outputDirectory, FileNames.FullHardwareData);
 
             this.measurementOrderFileDialog = new OpenFileDialog();
             this.measurementOrderFileDialog.Title = "Select \"measurement_program.dat\" file...";
@@ -155,7 +156,7 @@ namespace ImpedRender.Library.ViewModel
             }
 
             List<int[]> sequence = new List<int[]>();
-            int[] ABMN = new int[4];
+            int[] quadruple = new int[4];
             int n = this.layerVM.SensorCount;
 
             // The file holds MaxElectrodeDistance * SensorCount rows, one for every start
@@ -169,12 +170,12 @@ namespace ImpedRender.Library.ViewModel
                         // Electrode j of the quadruple sits j*s positions after i, wrapping around
                         // the ring of n sensors, numbered from 1. For n = 8, s = 2 and i = 7 this
                         // gives 8, 2, 4, 6.
-                        ABMN[j] = ((i + (j * s)) % n) + 1;
+                        quadruple[j] = ((i + (j * s)) % n) + 1;
                     }
 
                     int[] result = new int[4];
 
-                    applyPerm(ABMN, result);
+                    applyPerm(quadruple, result);
 
                     sequence.Add(result);
                 }
@@ -187,11 +188,11 @@ namespace ImpedRender.Library.ViewModel
                 // Rows are written in reverse of the order they were generated. The file therefore
                 // starts with the largest spacing and the last start electrode, and ends with
                 // spacing 1 starting at electrode 1.
-                for (int s = sequence.Count - 1; s >= 0; --s)
+                for (int row = sequence.Count - 1; row >= 0; --row)
                 {
                     for (int i = 0; i < 4; ++i)
                     {
-                        writer.Write(sequence[s][i].ToString(CultureInfo.InvariantCulture));
+                        writer.Write(sequence[row][i].ToString(CultureInfo.InvariantCulture));
                         writer.Write(' ');
                     }
 
@@ -752,7 +753,7 @@ namespace ImpedRender.Library.ViewModel
             {
                 // Index 11 of each measurement row is the single value saved to
                 // measurement_data.dat. The header below names this column Roa.
-                float[] fixedMDats = this.measurementData.Select(md => md.measurements[11]).ToArray();
+                float[] fixedMDats = this.measurementData.Select(md => md.measurements[ReadingViewModel.MeasurementOneBasedIndexR - 1]).ToArray();
 
                 PrivoToMeasurementComponent.WriteFixedMeasurementDataDat(ref fixedMDats, this.measurementDataFilePath);
                 
@@ -761,9 +762,9 @@ namespace ImpedRender.Library.ViewModel
                     writer.NewLine = "\r\n";
 
                     writer.Write("A B M N");
-                    writer.Write($" Vd1p It1p Vd1n It1n Vd2p It2p Vd2n It2n Vda Ita Ka Roa MaxABVoltage_Measured ABResistance");
-                    writer.Write($" MNVoltageGain_Raw ABCurrentSensitivity_Raw Divider_Raw vAbsMax iAbsMax");
-                    writer.WriteLine($" MNVoltageGain_Display ABCurrentSensitivity_Display MaxABVoltage_Display");
+                    writer.Write(" Vd1p It1p Vd1n It1n Vd2p It2p Vd2n It2n Vda Ita Ka Roa MaxABVoltage_Measured ABResistance");
+                    writer.Write(" MNVoltageGain_Raw ABCurrentSensitivity_Raw Divider_Raw vAbsMax iAbsMax");
+                    writer.WriteLine(" MNVoltageGain_Display ABCurrentSensitivity_Display MaxABVoltage_Display");
                     foreach (var md in this.measurementData)
                     {
                         writer.Write(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", md.ABMN.A, md.ABMN.B, md.ABMN.M, md.ABMN.N));
@@ -895,7 +896,7 @@ namespace ImpedRender.Library.ViewModel
         {
             // A negative value in column 11 stops the whole session after the dialog, unless a
             // debugger is attached.
-            if (!Debugger.IsAttached && measurements[11] < 0)
+            if (!Debugger.IsAttached && measurements[ReadingViewModel.MeasurementOneBasedIndexR - 1] < 0)
             {
                 this.uiHandler.BeginInvoke(() =>
                 {

@@ -52,7 +52,6 @@ namespace ImpedRender.Library.ViewModel
             this.measurementOrder = array ?? throw new ArgumentNullException(nameof(array));
             this.sensorCount = numSensors;
             this.hardware = hw ?? throw new ArgumentNullException(nameof(hw));
-            this.cancelButtonCts = new CancellationTokenSource();
             this.stopReason = (int)StopReason.BeforeStop;
             projectVM = projectViewModel ?? throw new ArgumentNullException(nameof(projectViewModel));
         }
@@ -179,7 +178,7 @@ namespace ImpedRender.Library.ViewModel
                     float[] measurements;
                     if (TryExecute(SerialCommand.GetMeasurements, out response))
                     {
-                        measurements = (response.GetNumbers());
+                        measurements = response.GetNumbers();
                         AppendLog("get measurements: " + ToString(measurements));
                     }
                     else
@@ -396,9 +395,9 @@ namespace ImpedRender.Library.ViewModel
                 currentGainCommandIndex = gainCommandIndex - 1;
                 return true;
             }
-            // measurement[8] is checked against the same limit; if it reaches it, the current gain
-            // is kept and no higher gain is tried.
-            if (measurement[8] >= threshold / encodedSerialCommand.DisplayParameter)
+            // The measured voltage is checked against the same limit; if it reaches it, the
+            // current gain is kept and no higher gain is tried.
+            if (measurement[MeasurementOneBasedIndexU - 1] >= threshold / encodedSerialCommand.DisplayParameter)
             {
                 currentGainCommandIndex = gainCommandIndex - 1;
                 return true;

@@ -133,23 +133,23 @@ namespace ImpedRender.Library.ViewModel
             for (int i = 0; i < paramNames.Length; ++i)
             {
                 string displayName = paramNames[i];
-                if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], "D1"))
+                if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], SensorLayoutParameterNames.Diagonal1InCM))
                 {
                     displayName = "Vertical axis (in centimeters)";
                 }
-                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], "D2"))
+                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], SensorLayoutParameterNames.Diagonal2InCM))
                 {
                     displayName = "Horizontal axis (in centimeters)";
                 }
-                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], "C"))
+                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], SensorLayoutParameterNames.CircumferenceInCM))
                 {
                     displayName = "Circumference (in centimeters)";
                 }
-                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], "PD"))
+                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], SensorLayoutParameterNames.PenetrationDepthInCM))
                 {
                     displayName = "Penetration depth (in centimeters)";
                 }
-                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], "BT"))
+                else if (SensorLayoutParameterNames.Comparer.Equals(paramNames[i], SensorLayoutParameterNames.BarkThicknessInCM))
                 {
                     displayName = "Bark thickness (in centimeters)";
                 }

@@ -179,7 +179,7 @@ namespace ImpedRender.Library.ViewModel
         /// 16 is the default when no file exists and also the value given to files upgraded from
         /// version 3.
         /// </summary>
-        private int _lastSensorCount = 16;
+        private int _lastSensorCount = PrivoToLayerComponent.DefaultSensorCount;
 
         public int LastSensorCount
         {
@@ -332,7 +332,7 @@ namespace ImpedRender.Library.ViewModel
                     }
                     if (formatVersion == 3) //upgrade --> 3 4
                     {
-                        jObject["lastSensorCount"] = 16;
+                        jObject["lastSensorCount"] = PrivoToLayerComponent.DefaultSensorCount;
                         ++formatVersion;
                     }
                     if (formatVersion == FormatVersion)
