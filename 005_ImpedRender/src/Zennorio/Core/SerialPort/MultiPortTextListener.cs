@@ -36,7 +36,8 @@ namespace Zennorio.Core.SerialPort
 
 
         /// <summary>
-        /// No parser is given to the base; Parser is filled only once a port delivers parsed data.
+        /// No event hub is given to the base, which makes its own; Parser is filled only once a port
+        /// delivers parsed data.
         /// </summary>
         public MultiPortTextListener(IUIThreadHandler uiHandler, Func<string[]> findSerialPorts) : base(uiHandler, null)
         {
@@ -83,7 +84,7 @@ namespace Zennorio.Core.SerialPort
                         else
                         {
                             FindAndRegisterNewSerialPorts();
-                            cts.Token.WaitHandle.WaitOne(1000);
+                            cts.Token.WaitHandle.WaitOne(SerialPortParameters.PortSearchDelay);
                         }
                     }
                 }
@@ -181,7 +182,8 @@ namespace Zennorio.Core.SerialPort
                 foreach (var newPortName in newPortNames)
                 {
                     // Names compare case-insensitively. A port stays in the collection after a
-                    // failed open, so it is not retried until the collection is cleared on close.
+                    // failed open; its own listener keeps retrying, and no second listener is made
+                    // for it until the collection is cleared on close.
                     if (listeners.Find(newPortName) == null)
                     {
                         // Found a new port!

@@ -40,8 +40,8 @@ namespace Zennorio.Core.SerialPort
         public string PortName => serialPort.PortName;
 
         /// <summary>
-        /// Copies every parameter before opening; the port settings must be in place when base
-        /// Open() runs.
+        /// Copies every parameter but NewLine before opening; the port settings must be in place
+        /// when base Open() runs.
         /// </summary>
         public void Open(SerialPortParameters parameters)
         {
@@ -81,7 +81,7 @@ namespace Zennorio.Core.SerialPort
                 {
                     if (IsOpen)
                     {
-                        GC.SuppressFinalize((object)BaseStream);
+                        GC.SuppressFinalize(BaseStream);
                     }
                 }
             }
@@ -114,10 +114,10 @@ namespace Zennorio.Core.SerialPort
                     // closes nor re-registers again. The stream is held in a local, because
                     // BaseStream throws once the port is closed.
                     var stream = BaseStream;
-                    if ((stream?.CanRead ?? false))
+                    if (stream?.CanRead ?? false)
                     {
                         stream.Close();
-                        GC.ReRegisterForFinalize((object)stream);
+                        GC.ReRegisterForFinalize(stream);
                     }
                 }
                 catch { }

@@ -82,7 +82,7 @@ namespace Zennorio.Core.SerialPort
 
         public CloseReason CloseReason
         {
-            get => (CloseReason)Interlocked.CompareExchange(ref rawCloseReason, (int)Zennorio.Core.SerialPort.CloseReason.None, (int)Zennorio.Core.SerialPort.CloseReason.None);
+            get => (CloseReason)Interlocked.CompareExchange(ref rawCloseReason, (int)CloseReason.None, (int)CloseReason.None);
             protected set
             {
                 if (Interlocked.Exchange(ref rawCloseReason, (int)value) != (int)value)

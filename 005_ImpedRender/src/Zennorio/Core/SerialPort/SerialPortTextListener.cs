@@ -370,7 +370,7 @@ namespace Zennorio.Core.SerialPort
             ITextSerialPortReader serialPort = null;
             try
             {
-                serialPort = new TSerialPort() as ITextSerialPortReader;
+                serialPort = new TSerialPort();
                 // Subscribed before Open so the port's Opening and Open events reach Status.
                 serialPort.StatusChanged += OnSerialPort_StatusChanged;
                 serialPort.Open(serialPortParameters);
@@ -473,8 +473,7 @@ namespace Zennorio.Core.SerialPort
 
                 // LongRunning gives the blocking read loop its own thread instead of a pool
                 // thread.
-                var task = Task.Factory.StartNew(Worker, TaskCreationOptions.LongRunning);
-                workerTask = task;
+                workerTask = Task.Factory.StartNew(Worker, TaskCreationOptions.LongRunning);
             }
         }
     }

@@ -44,7 +44,7 @@ namespace Zennorio.Core.SerialPort
             }
             else
             {
-                uiHandler.BeginInvoke((Action)(() =>
+                uiHandler.BeginInvoke(() =>
                 {
                     baseDataReceived?.Invoke(this);
                     DataReceived?.Invoke(this, data);
@@ -53,7 +53,7 @@ namespace Zennorio.Core.SerialPort
                     {
                         this.CaliperDataReceived?.Invoke(this, (CaliperMeasurement)(object)data);
                     }
-                }));
+                });
             }
         }
         public event EventHandler<CaliperMeasurement> CaliperDataReceived;
