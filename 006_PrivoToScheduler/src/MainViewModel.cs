@@ -222,7 +222,7 @@ namespace PrivoTo.Scheduler {
 			[DebuggerStepThrough]
 			set {
 				try {
-					var interval = this.ParseInterval(value);
+					this.ParseInterval(value);
 					lock (this.syncLock) {
 						// The interval is parsed only to validate it; Start parses it again when
 						// the timer begins.
